@@ -1,0 +1,68 @@
+using System;
+
+namespace LorriRio
+{
+    public class Symbol
+    {
+        public Int32 RegisterOrObjectNumber;
+        public Int32 PropertyNumber;
+        public Int32 SymbolType;
+        public String Name;
+
+        /// <summary>
+        /// These are flag bits inside SymbolType. The remaining bits hold the variant type.
+        /// </summary>
+        public bool IsRegister
+        {
+            get
+            {
+                return (SymbolType & (int)TypeFlags.REGISTER) > 0;
+            }
+        }
+
+        public bool IsString
+        {
+            get
+            {
+                return VariantType == (int)WinPmacVariantTypes.STRING;
+            }
+        }
+
+        public bool IsAxisRegister
+        {
+            get
+            {
+                return (SymbolType & (int)TypeFlags.AXREGISTER) > 0;
+            }
+        }
+
+        public int CaptureType
+        {
+            get
+            {
+                // The axis flag is checked first, so a symbol carrying both flags is captured as
+                // an axis register.
+                if (IsAxisRegister)
+                    return CaptureSettings.CAPTURE_AREG;
+                else
+                    return IsRegister ? CaptureSettings.CAPTURE_REG : CaptureSettings.CAPTURE_OBJ;
+            }
+        }
+
+        public int VariantType
+        {
+            get
+            {
+                // Clears both flag bits, leaving only the value type for comparison with
+                // WinPmacVariantTypes.
+                return SymbolType & (~(int)TypeFlags.REGISTER) & (~(int)TypeFlags.AXREGISTER);
+            }
+        }
+
+        public override string ToString()
+        {
+            return Name;
+        }
+
+    }
+}
