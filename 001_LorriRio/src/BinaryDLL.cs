@@ -178,12 +178,12 @@ namespace LorriRio
 				{
 					libRef.LoadFromLibrary();
 					if (libRef.IsInvalid)
-						throw new DataError(DataError.NoCTDLL);
+						throw new DataError(DataError.DLL_MISSING);
 				}
 			}
 
 			if (host == null)
-				throw new DataError(DataError.BadArgs);		// null host string
+				throw new DataError(DataError.DLL_BAD_HOST_STRING);		// null host string
 
 			// The host is trimmed first so surrounding spaces don't hide the link-type letter.
 			_host = host.Trim();
@@ -214,7 +214,7 @@ namespace LorriRio
 		internal void reconnect()
 		{
 			if (_host.Length == 0)
-				throw new DataError(DataError.BadArgs);
+				throw new DataError(DataError.DLL_BAD_HOST_STRING);
 
 			bool fInit = false;
 			UInt32 baud = 9600;
@@ -234,16 +234,16 @@ namespace LorriRio
 					string s2 = _host.Substring(comma + 1);
 					int sn;
 					if (!int.TryParse(s1, out sn))
-						throw new DataError(DataError.BadArgs);
+						throw new DataError(DataError.DLL_BAD_HOST_STRING);
 					if (!UInt32.TryParse(s2, out baud))
-						throw new DataError(DataError.BadArgs);
+						throw new DataError(DataError.DLL_BAD_HOST_STRING);
 					serno = (uint)sn;
 				}
 				else
 				{	// Just a serial comm link serial number
 					int sn;
 					if (!int.TryParse(_host.Substring(1), out sn))
-						throw new DataError(DataError.BadArgs);
+						throw new DataError(DataError.DLL_BAD_HOST_STRING);
 					serno = (uint)sn;
 				}
 				fInit = true;	// have to init this connection.
@@ -260,24 +260,24 @@ namespace LorriRio
 					addr = (uint)port;
 				}
 				else
-					throw new DataError(DataError.BadArgs);
+					throw new DataError(DataError.DLL_BAD_HOST_STRING);
 			}
 			else if (_host.Substring(0, 1).ToLower() == "u")	// UDP
 			{
 				if (!IPAddress.TryParse(_host.Substring(1), out ipa))
-					throw new DataError(DataError.BadArgs);
+					throw new DataError(DataError.DLL_BAD_HOST_STRING);
 				connType = 3;		// UDP
 				addr = convertIPAddr(ipa);
 			}
 			else if (_host.Substring(0, 1).ToLower() == "t")	// TCP
 			{
 				if (!IPAddress.TryParse(_host.Substring(1), out ipa))
-					throw new DataError(DataError.BadArgs);
+					throw new DataError(DataError.DLL_BAD_HOST_STRING);
 				connType = 4;		// TCP
 				addr = convertIPAddr(ipa);
 			}
 			else
-				throw new DataError(DataError.BadArgs);
+				throw new DataError(DataError.DLL_BAD_HOST_STRING);
 
 			// Recorded before opening, so get1() and put1() can tell a named-pipe link (type 2)
 			// apart even if the open then fails.
@@ -296,7 +296,7 @@ namespace LorriRio
 				connectionID = CtOpenConnection(connType, serno, addr);
 
 				if (connectionID == 0)
-					throw new DataError(DataError.NoConnection);
+					throw new DataError(DataError.DLL_CONNECTION_ERROR);
 
 				// Only serial links get CtInitConnection, always with parity 0, 8 data bits and
 				// stop 0 at the parsed baud rate.
@@ -404,14 +404,14 @@ namespace LorriRio
 				// reconnect.
 				if (err==ERROR_CT_RANGE)
 				{
-					throw new DataError(DataError.OutOfRange);
+					throw new DataError(DataError.INVALID_DATA_RANGE);
 				}
 				if (ourconnType!=2)		// Named pipe link does not retry/reconnect at this stage.
 				{
 					if (isbad())		// May need to reconnect...
 						reconnect();	// Will throw on failure...
 				}
-				throw new DataError(DataError.NoRead);
+				throw new DataError(DataError.NO_DATA_RECEIVED);
 			}
 			return Value;		// Automatically converted to Object
 		}
@@ -447,7 +447,7 @@ namespace LorriRio
 					Marshal.FreeCoTaskMem(p);
 					if (isbad())		// May need to reconnect...
 						reconnect();	// Will throw on failure...
-					throw new DataError(DataError.NoRead);
+					throw new DataError(DataError.NO_DATA_RECEIVED);
 				}
 
 				// Interpret the results as uint
@@ -491,7 +491,7 @@ namespace LorriRio
 					Marshal.FreeCoTaskMem(p);
 					if (isbad())		// May need to reconnect...
 						reconnect();	// Will throw on failure...
-					throw new DataError(DataError.NoRead);
+					throw new DataError(DataError.NO_DATA_RECEIVED);
 				}
 
 				// Interpret the results as uint
@@ -534,7 +534,7 @@ namespace LorriRio
 						if (isbad())		// May need to reconnect...
 							reconnect();	// Will throw on failure...
 					}
-					throw new DataError(DataError.NoRead);
+					throw new DataError(DataError.NO_DATA_RECEIVED);
 				}
 				errStage = 0;
 			}
@@ -569,7 +569,7 @@ namespace LorriRio
 				uint err=errorCode();
 				if (err==ERROR_CT_RANGE)
 				{
-					throw new DataError(DataError.OutOfRange);
+					throw new DataError(DataError.INVALID_DATA_RANGE);
 				}
 
 				return null;
@@ -624,7 +624,7 @@ namespace LorriRio
 			}
 			catch (Exception)
 			{
-				throw new DataError(DataError.BadResult);
+				throw new DataError(DataError.BAD_DATA_RECEIVED);
 			}
 
 			Marshal.FreeCoTaskMem(p);
@@ -655,7 +655,7 @@ namespace LorriRio
 			switch(type) 
 			{
 				// A write needs one concrete type, so VARIANT_ANY is refused.
-				case VARIANT_ANY     : throw new DataError(DataError.BadResult);
+				case VARIANT_ANY     : throw new DataError(DataError.BAD_DATA_RECEIVED);
 				case VARIANT_INTEGER :
 				case VARIANT_UINTEGER: v.IntegerIntVar = Convert.ToInt32(_val); break;
 				case VARIANT_DOUBLE  : { double d44 = Convert.ToDouble(_val); v.DoubleVar = d44;   break; }
@@ -679,11 +679,11 @@ namespace LorriRio
 						v.slength = i;		// Length is needed; otherwise get1v() returns empty.
 					}
 					else
-						throw new DataError(DataError.BadResult);
+						throw new DataError(DataError.BAD_DATA_RECEIVED);
 
 					break;
 				}
-				default: throw new DataError(DataError.BadResult);
+				default: throw new DataError(DataError.BAD_DATA_RECEIVED);
 			};
 	
 			Marshal.StructureToPtr(v, p, false);	// brutal copy
@@ -699,27 +699,27 @@ namespace LorriRio
 
 		public override void getvprops(int _reg, out int xdim, out int ydim)
 		{
-			throw new DataError(DataError.BadType);
+			throw new DataError(DataError.NOT_IMPLEMENTED);
 		}
 
 		public override Object[,] getvarray(int _reg, int type)
 		{
-			throw new DataError(DataError.BadType);
+			throw new DataError(DataError.NOT_IMPLEMENTED);
 		}
 
 		public override Object[,] getvarray(int _reg, int type, System.Windows.Forms.ProgressBar pbar)
 		{
-			throw new DataError(DataError.BadType);
+			throw new DataError(DataError.NOT_IMPLEMENTED);
 		}
 
 		public override Object[] getvector(int _reg, int type, int x, int y, int xinc, int yinc, int n)
 		{
-			throw new DataError(DataError.BadType);
+			throw new DataError(DataError.NOT_IMPLEMENTED);
 		}
 
 		public override void putvector(int _reg, int type, int x, int y, Object[] data)
 		{
-			throw new DataError(DataError.BadType);
+			throw new DataError(DataError.NOT_IMPLEMENTED);
 		}
 			
 

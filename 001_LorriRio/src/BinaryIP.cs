@@ -8,77 +8,6 @@ using System.Threading;
 
 namespace LorriRio
 {
-    //These are the structures implemented in the variant.h file from the TELBEZO Controller
-	[StructLayout(LayoutKind.Sequential)]
-    internal unsafe struct VARIANT_STORAGE
-    {
-        public int iValue;                // datamgr.h holds an interger
-        public uint uiValue;              // datamgr.h holds an interger
-        public double dValue;             // C++ builder: used to be Extended
-        public float fValue;
-        public fixed sbyte sValue[BinaryIP.VARIANT_MAX_STRING + 1];
-        public int type;                  // vtype.h
-        public short precision;           // Precision requested for the output data
-        public short flags;               // handle task or expression
-        public short cmd;                 // status of the register.  Used to determine if the register is in sync or out of sync.
-        public int taskhandle;            // handle for the task or expression.  Used for expressions.
-        public short row;                 // Value used by arrays and other functions that need a row value
-        public short col;                 // Value used by arrays and other functions that need a column value
-};
-
-	[StructLayout(LayoutKind.Sequential)]
-    internal struct VARIANT_STORAGE_HEADER
-    {
-        public int type;                  // vtype.h
-        public short precision;           // Precision requested for the output data, % of data
-        public short flags;               // handle task or expression, task bit field
-        public short cmd;                 // status of the register
-        public int taskhandle;            // handle for the task or expression, number of the task requested
-        public short slength;             // character data only: Length of the character string
-        public short row;                 // Value used by arrays and other functions that need a row value
-        public short col;                 // Value used by arrays and other functions that need a column value
-    };
-
-	[StructLayout(LayoutKind.Sequential)]
-	internal unsafe struct VARIANT_STORAGE_BLOCK
-	{
-		public fixed int ibValue [BinaryIP.MAX_VARIANT_BLOCK_32BITS];	// union of interger and int pointer
-		public fixed uint uibValue [BinaryIP.MAX_VARIANT_BLOCK_32BITS];	// union of interger and int pointer
-		public fixed double dbValue [BinaryIP.MAX_VARIANT_BLOCK_64BITS];	// C++ builder: used to be Extended  
-		public fixed float fbValue [BinaryIP.MAX_VARIANT_BLOCK_32BITS];
-		public fixed byte ucbValue [BinaryIP.MAX_VARIANT_BLOCK_8BITS];
-		public String sValue;
-		public int type;                		// vtype.h
-		public short precision;           		// Precision requested for the output data
-		public short flags;               		// handle task or expression
-		public short cmd;                 		// status of the register.  Used to determine if the register is in sync or out of sync.
-		public int taskhandle;            		// handle for the task or expression.  Used for expressions.
-		public short slength;             		// character data only: Length of the character string
-		public short row;                 		// Value used by arrays and other functions that need a row value
-		public short col;                 		// Value used by arrays and other functions that need a column value
-		public int numAccess;           		// Number of cells to access (1 -> MAX_VARIANT_BLOCK_xxBITS)
-		public int rowInc;                		// Row increment
-		public int colInc;                		// Column increment
-		public int arraysizeCols;             	// The USER SPECIFIED ydim value
-	};
-
-	[StructLayout(LayoutKind.Sequential)]
-    internal struct VARIANT_STORAGE_BLOCK_HEADER
-    {
-        public int type;                  // vtype.h
-        public short precision;           // Precision requested for the output data
-        public short flags;               // handle task or expression
-        public short cmd;                 // status of the register.  Used to determine if the register is in sync or out of sync.
-        public int taskhandle;            // handle for the task or expression.  Used for expressions.
-        public short slength;           // character data only: Length of the character string
-        public short row;                 // Value used by arrays and other functions that need a row value
-        public short col;                 // Value used by arrays and other functions that need a column value
-        public int numAccess;           // Number of cells to access (1 -> MAX_VARIANT_BLOCK_xxBITS)
-        public int rowInc;                // Row increment
-        public int colInc;                // Column increment
-        public int arraysizeCols;             // The USER SPECIFIED ydim value
-    };
-
     /// <summary>
     /// Client side of the binary request and reply protocol. Each call builds one framed request,
     /// sends it, waits for one reply and checks it against the request's TID. Every exchange runs
@@ -201,7 +130,7 @@ namespace LorriRio
         {
             // A null reply counts as a read timeout.
             if (data == null)
-                throw new DataError(DataError.Reply.READ_TIMEOUT);
+                throw new DataError(DataError.NO_DATA_RECEIVED);
 
             MemoryStream ms = new MemoryStream(data);
             BinaryReader br = new BinaryReader(ms);
@@ -209,9 +138,9 @@ namespace LorriRio
             try
             {
                 if (br.ReadByte() != major_version)
-                    throw new DataError(DataError.Reply.ARQUITECTURE_ERROR);
+                    throw new DataError(DataError.BAD_HEADER_RECEIVED);
                 if (br.ReadByte() != minor_version)
-                    throw new DataError(DataError.Reply.ARQUITECTURE_ERROR);
+                    throw new DataError(DataError.BAD_HEADER_RECEIVED);
 
                 // A reply whose TID differs from the request's belongs to another exchange. The
                 // pause lets stale datagrams arrive so the caller's flush can drain them.
@@ -223,14 +152,14 @@ namespace LorriRio
                     //a communication problem had never occured
 
                     Application.DoEvents();  Thread.Sleep(100);Application.DoEvents();
-                    throw new DataError(DataError.Reply.ARQUITECTURE_ERROR);
+                    throw new DataError(DataError.BAD_HEADER_RECEIVED);
                 }
 
                 if (br.ReadByte() != telbezo_reply)
-                    throw new DataError(DataError.Reply.ARQUITECTURE_ERROR);
+                    throw new DataError(DataError.BAD_HEADER_RECEIVED);
 
                 if (br.ReadByte() != (byte)spare)
-                    throw new DataError(DataError.Reply.ARQUITECTURE_ERROR);
+                    throw new DataError(DataError.BAD_HEADER_RECEIVED);
 
                 // Skips the length field (offsets 6-7) and the header byte (offset 8). The
                 // controller reports its faults in the byte at offset 9.
@@ -243,13 +172,13 @@ namespace LorriRio
                 switch (pack_header)
                 {
                     case 101:       //File Not Found
-                        throw new DataError(DataError.Reply.FILE_NOT_FOUND);
+                        throw new DataError(DataError.FILE_NOT_FOUND);
 
                     case 102:        //Invalid Register
-                        throw new DataError(DataError.Reply.INVALID_REGISTER);
+                        throw new DataError(DataError.INVALID_REG);
 
                     case 103:        //Invalid Type
-                        throw new DataError(DataError.Reply.INVALID_TYPE);
+                        throw new DataError(DataError.INVALID_DATA);
                 }
 
                 //Everything is OK.
@@ -258,7 +187,7 @@ namespace LorriRio
             catch (IOException)
             {
                 // A reply too short to hold the preamble ends up here.
-                throw new DataError(DataError.Reply.ARQUITECTURE_ERROR);
+                throw new DataError(DataError.BAD_HEADER_RECEIVED);
             }
         }
 
@@ -483,7 +412,7 @@ namespace LorriRio
             int size = Marshal.SizeOf(typeof(VARIANT_STORAGE));
             IntPtr ptr = Marshal.AllocHGlobal(size);
             Marshal.Copy(buff, 0, ptr, buff.Length);
-            VARIANT_STORAGE variant = (VARIANT_STORAGE)Marshal.PtrToStructure(new IntPtr(ptr.ToInt32()), typeof(VARIANT_STORAGE));
+            VARIANT_STORAGE variant = (VARIANT_STORAGE)Marshal.PtrToStructure(ptr, typeof(VARIANT_STORAGE));
             Marshal.FreeHGlobal(ptr);
             return variant;
         }  //maintains a fixed size
@@ -529,7 +458,7 @@ namespace LorriRio
             debugState = 102;
             Marshal.Copy(buff, 0, ptr, buff.Length);
             debugState = 103;
-            VARIANT_STORAGE_BLOCK variant = (VARIANT_STORAGE_BLOCK)Marshal.PtrToStructure(new IntPtr(ptr.ToInt32()), typeof(VARIANT_STORAGE_BLOCK));
+            VARIANT_STORAGE_BLOCK variant = (VARIANT_STORAGE_BLOCK)Marshal.PtrToStructure(ptr, typeof(VARIANT_STORAGE_BLOCK));
             debugState = 104;
             Marshal.FreeHGlobal(ptr);
             debugState = 105;
@@ -612,9 +541,9 @@ namespace LorriRio
 					// follows the type it returns.
 					switch (type == -1 ? variant.type : type)
 					{
-						case VType.VF_DOUBLE: return variant.dValue;
-						case VType.VF_FLOAT: return variant.fValue;
-						case VType.VF_STRING:
+						case VARIANT_DOUBLE: return variant.dValue;
+						case VARIANT_FLOAT: return variant.fValue;
+						case VARIANT_STRING:
 							// Forces a terminator in the last cell, so the scan below stops within
 							// the 224-byte buffer even when the controller filled it completely.
 							variant.sValue[VARIANT_MAX_STRING] = 0;
@@ -629,7 +558,7 @@ namespace LorriRio
 
 							return new ASCIIEncoding().GetString(conv);
 
-						case VType.VF_UI2: return variant.uiValue;
+						case VARIANT_UINTEGER: return variant.uiValue;
 
 						// Any other type is read as the signed integer field.
 						default: return variant.iValue;
@@ -644,7 +573,7 @@ namespace LorriRio
                 // other socket faults.
                 if (e.SocketErrorCode.Equals(System.Net.Sockets.SocketError.TimedOut))
                 {
-                    throw new DataError (DataError.Reply.SOCKET_TIMEOUT); ;
+                    throw new DataError (DataError.SOCKET_RX_TIMEOUT); ;
                 }
                 throw new DataError(); ;
  
@@ -718,10 +647,10 @@ namespace LorriRio
             // Only these four types are read in blocks. Strings and other types fall back to
             // single-cell reads.
             if (
-				(type == VType.VF_DOUBLE) ||
-				(type == VType.VF_FLOAT) ||
-				(type == VType.VF_INT) || 
-				(type == VType.VF_UI2))
+				(type == VARIANT_DOUBLE) ||
+				(type == VARIANT_FLOAT) ||
+				(type == VARIANT_INTEGER) || 
+				(type == VARIANT_UINTEGER))
             {
                 object[] info = new object[0];
                 int total = xdim * ydim;
@@ -845,11 +774,11 @@ namespace LorriRio
 					for (int i = 0; i < variant.slength; i++)
 						switch (type == -1 ? variant.type : type)
 						{
-							case VType.VF_FLOAT: retval[i] = variant.fbValue[i]; continue;
-							case VType.VF_INT: retval[i] = variant.ibValue[i]; continue;
-							case VType.VF_UI2: retval[i] = variant.uibValue[i]; continue;
-							case VType.VF_DOUBLE: retval[i] = variant.dbValue[i]; continue;
-							case VType.VF_UI1: retval[i] = variant.ucbValue[i]; continue;
+							case VARIANT_FLOAT: retval[i] = variant.fbValue[i]; continue;
+							case VARIANT_INTEGER: retval[i] = variant.ibValue[i]; continue;
+							case VARIANT_UINTEGER: retval[i] = variant.uibValue[i]; continue;
+							case VARIANT_DOUBLE: retval[i] = variant.dbValue[i]; continue;
+							case VARIANT_BYTE: retval[i] = variant.ucbValue[i]; continue;
 						}
 					debugState = 35;
 					return retval;
@@ -866,8 +795,8 @@ namespace LorriRio
         {
             switch (type)
             {
-                case VType.VF_DOUBLE: return MAX_VARIANT_BLOCK_64BITS;
-                case VType.VF_UI1: return MAX_VARIANT_BLOCK_8BITS;
+                case VARIANT_DOUBLE: return MAX_VARIANT_BLOCK_64BITS;
+                case VARIANT_BYTE: return MAX_VARIANT_BLOCK_8BITS;
                 default: return MAX_VARIANT_BLOCK_32BITS;
             }
         }
@@ -885,23 +814,23 @@ namespace LorriRio
 					VARIANT_STORAGE v = new VARIANT_STORAGE();
 					switch (type)
 					{
-						case VType.VF_INT:
+						case VARIANT_INTEGER:
 							v.iValue = Convert.ToInt32(_val);
 							break;
 
-						case VType.VF_UI2:
+						case VARIANT_UINTEGER:
 							v.uiValue = Convert.ToUInt32(_val);
 							break;
 
-						case VType.VF_DOUBLE:
+						case VARIANT_DOUBLE:
 							v.dValue = Convert.ToDouble(_val);
 							break;
 
-						case VType.VF_FLOAT:
+						case VARIANT_FLOAT:
 							v.fValue = Convert.ToSingle(_val);
 							break;
 
-						case VType.VF_STRING:
+						case VARIANT_STRING:
 							// The string may have at most 223 characters. ASCII gives one byte per
 							// character, so the terminator at index 223 or lower stays inside the
 							// 224-byte buffer.
@@ -910,16 +839,16 @@ namespace LorriRio
 								byte[] conv = new ASCIIEncoding().GetBytes((_val as string));
 								int index = 0;
 								foreach (byte b in conv)
-									v.sValue[index++] = (sbyte)b;
+									v.sValue[index++] = b;
 								v.sValue[index] = 0;
 							}
 							else
-								throw new DataError(DataError.Reply.WRONG_DATA_TYPE);
+								throw new DataError(DataError.INVALID_DATA);
 							break;
 
 						// Types not listed cannot be written and fail before anything is sent.
 						default:
-							throw new DataError (DataError.Reply.WRONG_DATA_TYPE); ;
+							throw new DataError (DataError.INVALID_DATA); ;
 					}
 
 					v.type = type;
@@ -991,10 +920,10 @@ namespace LorriRio
 						switch (type)
 						{
 							// Values whose type is not listed here are left as zeros in the block.
-							case VType.VF_DOUBLE: v.dbValue[i] = Convert.ToDouble(data[i]); break;
-							case VType.VF_FLOAT: v.fbValue[i] = Convert.ToSingle(data[i]); break;
-							case VType.VF_INT: v.ibValue[i] = Convert.ToInt32(data[i]); break;
-							case VType.VF_UI2: v.uibValue[i] = Convert.ToUInt32(data[i]); break;
+							case VARIANT_DOUBLE: v.dbValue[i] = Convert.ToDouble(data[i]); break;
+							case VARIANT_FLOAT: v.fbValue[i] = Convert.ToSingle(data[i]); break;
+							case VARIANT_INTEGER: v.ibValue[i] = Convert.ToInt32(data[i]); break;
+							case VARIANT_UINTEGER: v.uibValue[i] = Convert.ToUInt32(data[i]); break;
 						}
 
 					bw.Write(MSG_PUT_VREGISTER_BLOCK);

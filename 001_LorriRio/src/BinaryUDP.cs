@@ -27,11 +27,11 @@ namespace LorriRio
 			try
 			{
 				IPAddress[] addresslist = Dns.GetHostAddresses(host);
-				if (addresslist.Length == 0) throw new DataError(DataError.Reply.IP_ADDRESS_ERROR);
+				if (addresslist.Length == 0) throw new DataError(DataError.HOST_ERROR);
 				address = addresslist[0];
 			}
-			catch (ArgumentException) { throw new DataError(DataError.Reply.IP_ADDRESS_ERROR); }
-			catch (System.Net.Sockets.SocketException)  { throw new DataError(DataError.Reply.IP_DNS_ERROR); }
+			catch (ArgumentException) { throw new DataError(DataError.HOST_ERROR); }
+			catch (System.Net.Sockets.SocketException)  { throw new DataError(DataError.SOCKET_OPEN_ERROR); }
 
 			endpoint = new IPEndPoint(address, binaryPort);
 			skt = new UdpClient();

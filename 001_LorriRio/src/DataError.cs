@@ -15,6 +15,7 @@ namespace LorriRio
         public const int CON_CHECKSUM_OR_PKT_ERROR	= -1001;
         public const int INVALID_DATA_RANGE		   = -1002;
         public const int INVALID_DATA			   = -1003;
+        public const int FILE_NOT_FOUND			   = -1004;
         public const int UNKNOWN = 0;
         public const int HOST_ERROR = 1;		/* Host handling error */
         public const int SOCKET_OPEN_ERROR= 2;/* Error opening socket */
@@ -73,6 +74,7 @@ namespace LorriRio
                 case CON_CHECKSUM_OR_PKT_ERROR: return "Controller reported checksum or end-of-packet error";
                 case INVALID_DATA_RANGE: return "Invalid data - value out of range";
                 case INVALID_DATA: return "Invalid data";
+                case FILE_NOT_FOUND: return "Controller reported file not found";
                 case HOST_ERROR: return "Cannot determine host IP address";
                 case SOCKET_OPEN_ERROR: return "Cannot open socket to host";
                 case NO_DATA_RECEIVED: return "No data received";

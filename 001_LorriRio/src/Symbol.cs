@@ -16,7 +16,7 @@ namespace LorriRio
         {
             get
             {
-                return (SymbolType & (int)TypeFlags.REGISTER) > 0;
+                return (SymbolType & BinaryConnection.ISREGISTER) > 0;
             }
         }
 
@@ -24,7 +24,7 @@ namespace LorriRio
         {
             get
             {
-                return VariantType == (int)WinPmacVariantTypes.STRING;
+                return VariantType == BinaryConnection.VARIANT_STRING;
             }
         }
 
@@ -32,7 +32,7 @@ namespace LorriRio
         {
             get
             {
-                return (SymbolType & (int)TypeFlags.AXREGISTER) > 0;
+                return (SymbolType & BinaryConnection.ISAXISREG) > 0;
             }
         }
 
@@ -55,7 +55,7 @@ namespace LorriRio
             {
                 // Clears both flag bits, leaving only the value type for comparison with
                 // WinPmacVariantTypes.
-                return SymbolType & (~(int)TypeFlags.REGISTER) & (~(int)TypeFlags.AXREGISTER);
+                return SymbolType & (~BinaryConnection.ISREGISTER) & (~BinaryConnection.ISAXISREG);
             }
         }
 

@@ -436,16 +436,16 @@ namespace LorriRio
 		// handling it performed.
 		public static UInt16 _ConvertToRegisterNumber(Object _reg)
 		{
-			if(_reg==null) throw new DataError(DataError.BinaryErrors.Register);
+			if(_reg==null) throw new DataError(DataError.INVALID_REG);
 			UInt16 _regnum;
 			try {
 				_regnum=Convert.ToUInt16(_reg);
 			} catch(OverflowException) {
-				throw new DataError(DataError.BinaryErrors.Register);
+				throw new DataError(DataError.INVALID_REG);
 			} catch(ArgumentException) {
-				throw new DataError(DataError.BinaryErrors.Register);
+				throw new DataError(DataError.INVALID_REG);
 			} catch(FormatException) {
-				throw new DataError(DataError.BinaryErrors.Register);
+				throw new DataError(DataError.INVALID_REG);
 			}
 			return _regnum;
 		}
@@ -453,16 +453,16 @@ namespace LorriRio
 		/// Same mapping for values, using the Int32 range and error kind Value.
 		/// </summary>
 		public static Int32 _ConvertToValue(Object _val) {
-			if(_val==null) throw new DataError(DataError.BinaryErrors.Value);
+			if(_val==null) throw new DataError(DataError.INVALID_DATA);
 			Int32 num;
 			try {
 				num=Convert.ToInt32(_val);
 			} catch(OverflowException) {
-				throw new DataError(DataError.BinaryErrors.Value);
+				throw new DataError(DataError.INVALID_DATA);
 			} catch(ArgumentException) {
-				throw new DataError(DataError.BinaryErrors.Value);
+				throw new DataError(DataError.INVALID_DATA);
 			} catch(FormatException) {
-				throw new DataError(DataError.BinaryErrors.Value);
+				throw new DataError(DataError.INVALID_DATA);
 			}
 			return num;
 		}
