@@ -13,6 +13,13 @@ pids+=($!)
 for i in $(seq 50); do [ -s "$dfile" ] && break; sleep 0.1; done
 export DISPLAY=:$(head -n1 "$dfile"); rm -f "$dfile"
 
+# The controller stand-in on loopback, for the tests that talk to a controller.
+clog=$(mktemp)
+mono stubs/Controller/bin/Debug/net48/Controller.exe >"$clog" 2>&1 &
+pids+=($!)
+for i in $(seq 100); do grep -q listening "$clog" && break; sleep 0.1; done
+cat "$clog"
+
 out=$(mktemp)
 dotnet test TELBEZO.slnx --no-build -m:1 2>&1 | tee "$out"
 rc=${PIPESTATUS[0]}

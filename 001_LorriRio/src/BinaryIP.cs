@@ -112,10 +112,11 @@ namespace LorriRio
             byte fcount = (byte)(length - 2);
             w.Write(fcount);
 
-            // Sums the fcount - 2 payload bytes starting at offset 10. This also leaves the stream
-            // at its end, so the checksum and trailer are appended after the payload.
+            // Sums the length - 4 payload bytes starting at offset 10 (fcount - 2 while fcount fits
+            // in its byte). This also leaves the stream at its end, so the checksum and trailer are
+            // appended after the payload.
             int gcount = 0;
-            for (int c = 0; c < fcount - 2; c++)
+            for (int c = 0; c < length - 4; c++)
                 gcount += w.BaseStream.ReadByte();
             // The checksum is the one's complement of the low byte of the payload sum. A sum of
             // 0x1234 gives ~0x34 = 0xCB.

@@ -92,6 +92,7 @@ namespace LorriRio
 		private static Hashtable cachedconnections = Hashtable.Synchronized(new Hashtable());
 		public static Int32 defaultTimeout = 1000;	// 1000 milliseconds by default.
 		public static Int32 maxConnections = 32767;
+		public static String discoveryAddress = "255.255.255.255";	// Where discoverControllers sends its request.
 		protected BinaryConnection()
 		{
 		}
@@ -126,7 +127,7 @@ namespace LorriRio
 				udp.Client.ReceiveTimeout = 1000;									// Give the controllers about a second to respond.
 				byte[] sendbuf = Encoding.ASCII.GetBytes(s);						// Convert Strings to ASCII bytes for transmission.
 				// Send the UDP Broadcast datagram to the controllers:
-				udp.Send(sendbuf, sendbuf.Length, "255.255.255.255", 21896);
+				udp.Send(sendbuf, sendbuf.Length, discoveryAddress, 21896);
 				// Get any UDP Datagrams returned from the controllers:
 				while (true)
 				{
