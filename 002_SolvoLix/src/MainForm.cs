@@ -984,7 +984,7 @@ public class MainForm : System.Windows.Forms.Form
 		// The menu passes real EventArgs and always creates a register tag. The toolbar passes
 		// null and a java.lang.Integer holding the tag type.
 		if (e!=null)
-			tn.init(Util.TagEnum.REG); //called from the menu
+			tn.init(Util.TagEnum.Analog); //called from the menu
 		else
 		{
 			java.lang.Integer iobj=(java.lang.Integer)sender;
@@ -1134,7 +1134,7 @@ public class MainForm : System.Windows.Forms.Form
 	{
 		OPCTagNode tag = new OPCTagNode(n);
 		tn.Nodes.Add(tag);
-		tag.init(Util.TagEnum.REG);
+		tag.init(Util.TagEnum.Analog);
 	}
 
 	private void addTypedNode(Util.TagEnum type, TreeNode tn, String n)
@@ -1180,7 +1180,7 @@ public class MainForm : System.Windows.Forms.Form
 			// supplied.
 			switch(tn.data)
 			{
-				case Util.TagDataEnum.FLOAT:
+				case Util.TagDataEnum.single:
 					try
 					{
 						float f = Convert.ToSingle(val);
@@ -1196,7 +1196,7 @@ public class MainForm : System.Windows.Forms.Form
 						continue;
 					}
 					break;
-				case Util.TagDataEnum.DOUBLE:
+				case Util.TagDataEnum.real:
 					try
 					{
 						double d = Convert.ToDouble(val);
@@ -1212,7 +1212,7 @@ public class MainForm : System.Windows.Forms.Form
 						continue;
 					}
 					break;
-				case Util.TagDataEnum.STRING:
+				case Util.TagDataEnum.Text:
 					try
 					{
 						String s = Convert.ToString(val);
@@ -1228,7 +1228,7 @@ public class MainForm : System.Windows.Forms.Form
 						continue;
 					}
 					break;
-				case Util.TagDataEnum.INT:
+				case Util.TagDataEnum.integer:
 				default: //shouldn't happen - but what the hell
 					try
 					{
@@ -1275,16 +1275,16 @@ public class MainForm : System.Windows.Forms.Form
 			// scaledValue; strings are sent as stored.
 			switch(tn.data)
 			{
-				case Util.TagDataEnum.FLOAT:
+				case Util.TagDataEnum.single:
 					tag.SetVQT(tn.scaledValue(tn.f_value), tn.status, tn.stamp);
 					break;
-				case Util.TagDataEnum.DOUBLE:
+				case Util.TagDataEnum.real:
 					tag.SetVQT(tn.scaledValue(tn.d_value), tn.status, tn.stamp);
 					break;
-				case Util.TagDataEnum.STRING:
+				case Util.TagDataEnum.Text:
 					tag.SetVQT(tn.s_value, tn.status, tn.stamp);
 					break;
-				case Util.TagDataEnum.INT:
+				case Util.TagDataEnum.integer:
 				default: //shouldn't happen - but what the hell
 					tag.SetVQT(tn.scaledValue(tn.i_value), tn.status, tn.stamp);
 					break;

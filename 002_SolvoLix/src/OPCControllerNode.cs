@@ -4,7 +4,6 @@ using System.Windows.Forms;
 using System.Runtime.Serialization;
 using System.Net.Sockets;
 using LorriRio;
-using Interop.NDISLIKDA;
 using Util;
 
 namespace SolvoLix

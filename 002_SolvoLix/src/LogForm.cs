@@ -1,0 +1,8 @@
+using System.Windows.Forms;
+
+namespace SolvoLix
+{
+	public class LogForm : Form
+	{
+	}
+}
