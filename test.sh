@@ -11,7 +11,7 @@ dfile=$(mktemp)
 Xvfb -displayfd 3 -screen 0 1024x768x24 -nolisten tcp 3>"$dfile" >/dev/null 2>&1 &
 pids+=($!)
 for i in $(seq 50); do [ -s "$dfile" ] && break; sleep 0.1; done
-export DISPLAY=:$(head -n1 "$dfile"); rm -f "$dfile"
+export DISPLAY=:$(head -n1 "$dfile") MONO_WINFORMS_XIM_STYLE=disabled; rm -f "$dfile"
 
 # The controller stand-in on loopback, for the tests that talk to a controller.
 clog=$(mktemp)

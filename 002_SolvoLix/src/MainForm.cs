@@ -1124,7 +1124,7 @@ public class MainForm : System.Windows.Forms.Form
 			return;
 		}
 		for (int i=start; i<=end; i++)
-			if (cn.checkLegalSiblingName(i+""))
+			if (cn.checkLegalSiblingName(Util.TagEnumUtils.getNameByType(enumtype)+i))
 				addTypedNode(enumtype, n, i+"");
 
 		updateTB(true);
@@ -1337,6 +1337,11 @@ public class MainForm : System.Windows.Forms.Form
 			}
 				
 		}
+		// the nodes' own renames re-publish their OPC tags under the new name
+		if (r is OPCControllerNode)
+			((OPCControllerNode)r).set_Text(label);
+		else if (r is OPCTagNode)
+			((OPCTagNode)r).set_Text(label);
 		//ok update the property grid as well
 		PropertyTreeNode t = (PropertyTreeNode) r;
 		pgrid.SelectedObject = t.ptbl; //update the name

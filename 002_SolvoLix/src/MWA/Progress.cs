@@ -31,6 +31,7 @@ namespace MWA.Progress
 	{
 		private readonly Label label = new Label();
 		private readonly ProgressBar bar = new ProgressBar();
+		private bool shown = false;
 		private bool ended = false;
 
 		public ProgressWindow(string title, bool interactive)
@@ -69,15 +70,17 @@ namespace MWA.Progress
 		public void End()
 		{
 			ended = true;
-			if (Visible)
+			if (shown)
 				Close();
 		}
 
+		/// <summary>Work that ended before the window was up closes it once it is.</summary>
 		protected override void OnShown(EventArgs e)
 		{
 			base.OnShown(e);
+			shown = true;
 			if (ended)
-				Close();
+				BeginInvoke(new MethodInvoker(Close));
 		}
 	}
 }

@@ -57,7 +57,7 @@ namespace Util
 		{
 			List<PropertyDescriptor> list = new List<PropertyDescriptor>();
 			foreach (PropertySpec spec in Properties)
-				list.Add(new SpecDescriptor(this, spec));
+				list.Add(new SpecDescriptor(this, spec, Properties.Exists(p => p.Name == spec.Category) ? spec.Category + " " : spec.Category));
 			return new PropertyDescriptorCollection(list.ToArray());
 		}
 
@@ -71,8 +71,10 @@ namespace Util
 			private readonly PropertyBag bag;
 			private readonly PropertySpec spec;
 
-			public SpecDescriptor(PropertyBag bag, PropertySpec spec)
-				: base(spec.Name, new Attribute[] { new CategoryAttribute(spec.Category), new DescriptionAttribute(spec.Description) })
+			// Mono's PropertyGrid files a category under a property of the same name ("Data"), which hides the
+			// category; a trailing space in the category keeps the two apart.
+			public SpecDescriptor(PropertyBag bag, PropertySpec spec, string category)
+				: base(spec.Name, new Attribute[] { new CategoryAttribute(category), new DescriptionAttribute(spec.Description) })
 			{
 				this.bag = bag;
 				this.spec = spec;
