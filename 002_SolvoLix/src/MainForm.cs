@@ -723,7 +723,7 @@ public class MainForm : System.Windows.Forms.Form
 		tree.Focus();
 		updateTB(false);		
 		if (!interactive)
-			Visible = false;
+			BeginInvoke(new MethodInvoker(Hide)); // once shown: Visible = false during Load is undone by the show
 
 		if (!interactive)
 			EventLog.WriteEntry("SOLVOLIX", "Enabling COM Server");

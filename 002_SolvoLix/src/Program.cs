@@ -5,9 +5,12 @@ namespace SolvoLix
 {
 	static class Program
 	{
+		/// <summary>COM starts the server with -Embedding: it then runs without a window or questions.</summary>
 		[STAThread]
-		static void Main()
+		static void Main(string[] args)
 		{
+			if (Array.Exists(args, a => a.Equals("-Embedding", StringComparison.OrdinalIgnoreCase)))
+				MainForm.interactive = false;
 			Application.Run(new MainForm());
 		}
 	}

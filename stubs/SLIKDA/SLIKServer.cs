@@ -1,9 +1,21 @@
 // Stand-in for the SLIK-DA OPC server control (NDI.SLIKDA.Interop), an ActiveX/COM host that these machines
 // lack. A plain control, invisible at run time, that keeps the published tags (the server's address space) and
-// raises the control's events; only the members SolvoLix uses.
+// raises the control's events; only the members SolvoLix uses. OPC clients, which reach the real control through
+// COM, reach this one on 127.0.0.1 at the port SLIKDA_PORT names (51200 when unset), one request a line:
+//   READ <tag>            -> "<value>\t<quality>\t<time stamp>" after OnRead and OnUpdate for the tag
+//   WRITE <tag> <value>   -> "<error code>\t<result>" that the OnWrite handler left; the value is an Int32 when
+//                            the text is one, else a Double when it parses invariantly, else the text
+//   LIST                  -> the published tag names, separated by tabs
+// Anything else, or a tag that is not published, is answered "ERROR ..." and raises nothing. A connection raises
+// OnClientConnect, and its end or RequestDisconnect raises OnClientDisconnect. Events run on the control's thread.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace NDI.SLIKDA.Interop
@@ -90,6 +102,11 @@ namespace NDI.SLIKDA.Interop
         {
             lock (tags) tags.Remove(name);
         }
+
+        public string[] Names()
+        {
+            lock (tags) return new List<string>(tags.Keys).ToArray();
+        }
     }
 
     public class SLIKServer : Control, ISupportInitialize
@@ -141,6 +158,8 @@ namespace NDI.SLIKDA.Interop
         public event OnClientDisconnectEventHandler OnClientDisconnect;
 
         private readonly SLIKTags tags = new SLIKTags();
+        private readonly List<TcpClient> clients = new List<TcpClient>();
+        private TcpListener listener;
 
         public SLIKServer()
         {
@@ -159,12 +178,139 @@ namespace NDI.SLIKDA.Interop
 
         public ISLIKTags SLIKTags { get { return tags; } }
 
+        /// <summary>Starts taking OPC clients on 127.0.0.1 at the port SLIKDA_PORT names (51200 when unset).</summary>
         public void StartServer()
         {
+            if (listener != null)
+                return;
+            if (!IsHandleCreated)
+                CreateHandle();
+            string port = Environment.GetEnvironmentVariable("SLIKDA_PORT");
+            listener = new TcpListener(IPAddress.Loopback, string.IsNullOrEmpty(port) ? 51200 : int.Parse(port));
+            listener.Start();
+            Background(Accept);
         }
 
+        /// <summary>Ends every client's connection.</summary>
         public void RequestDisconnect(string reason)
         {
+            lock (clients)
+                foreach (TcpClient c in clients)
+                    c.Close();
+        }
+
+        private static void Background(ThreadStart work)
+        {
+            Thread t = new Thread(work);
+            t.IsBackground = true;
+            t.Start();
+        }
+
+        private void Accept()
+        {
+            while (true)
+            {
+                TcpClient c = listener.AcceptTcpClient();
+                lock (clients)
+                    clients.Add(c);
+                Background(delegate { Serve(c); });
+            }
+        }
+
+        private void Serve(TcpClient c)
+        {
+            Raise(delegate { if (OnClientConnect != null) OnClientConnect(this, new OnClientConnectEventArgs()); });
+            try
+            {
+                StreamReader r = new StreamReader(c.GetStream());
+                StreamWriter w = new StreamWriter(c.GetStream());
+                w.NewLine = "\n";
+                w.AutoFlush = true;
+                string line;
+                while ((line = r.ReadLine()) != null)
+                    w.WriteLine(Answer(line));
+            }
+            catch (IOException) { }
+            catch (ObjectDisposedException) { }
+            lock (clients)
+                clients.Remove(c);
+            c.Close();
+            Raise(delegate { if (OnClientDisconnect != null) OnClientDisconnect(this, new OnClientDisconnectEventArgs()); });
+        }
+
+        // connect and disconnect are announced without waiting, so a closing window never waits on a client
+        private void Raise(MethodInvoker e)
+        {
+            try { BeginInvoke(e); }
+            catch (InvalidOperationException) { }
+        }
+
+        private string Answer(string line)
+        {
+            int space = line.IndexOf(' ');
+            string verb = space < 0 ? line : line.Substring(0, space);
+            string rest = space < 0 ? "" : line.Substring(space + 1);
+            try
+            {
+                if (verb == "LIST")
+                    return string.Join("\t", tags.Names());
+                if (verb == "READ")
+                    return Read(tags[rest]);
+                if (verb == "WRITE")
+                {
+                    // the longest published name that the line starts with; names may hold spaces
+                    ISLIKTag tag = null;
+                    foreach (string name in tags.Names())
+                        if (rest.StartsWith(name + " ", StringComparison.Ordinal) && (tag == null || name.Length > tag.Name.Length))
+                            tag = tags[name];
+                    return Write(tag, tag == null ? null : rest.Substring(tag.Name.Length + 1));
+                }
+                return "ERROR unknown request";
+            }
+            catch (Exception e)
+            {
+                return "ERROR " + e.Message;
+            }
+        }
+
+        private string Read(ISLIKTag tag)
+        {
+            if (tag == null)
+                return "ERROR unknown tag";
+            IList<ISLIKTag> list = new ISLIKTag[] { tag };
+            Invoke(new MethodInvoker(delegate
+            {
+                OnReadEventArgs read = new OnReadEventArgs();
+                read.Count = 1;
+                read.Tags = list;
+                read.Errors = new OPCDAErrorsEnum[1];
+                if (OnRead != null) OnRead(this, read);
+                OnUpdateEventArgs update = new OnUpdateEventArgs();
+                update.Count = 1;
+                update.Tags = list;
+                if (OnUpdate != null) OnUpdate(this, update);
+            }));
+            return Convert.ToString(tag.Value, CultureInfo.InvariantCulture) + "\t" + tag.Quality + "\t" + tag.Timestamp.ToString("o");
+        }
+
+        private string Write(ISLIKTag tag, string text)
+        {
+            if (tag == null)
+                return "ERROR unknown tag";
+            int i;
+            double d;
+            object value = text;
+            if (int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out i))
+                value = i;
+            else if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out d))
+                value = d;
+            OnWriteEventArgs write = new OnWriteEventArgs();
+            write.Count = 1;
+            write.Tags = new ISLIKTag[] { tag };
+            write.Values = new object[] { value };
+            write.Errors = new OPCDAErrorsEnum[1];
+            Invoke(new MethodInvoker(delegate { if (OnWrite != null) OnWrite(this, write); }));
+            return (int)write.Errors[0] + "\t" + write.Result;
         }
 
         void ISupportInitialize.BeginInit()

@@ -41,7 +41,7 @@ namespace SolvoLix.Tests
             return cn;
         }
 
-        static OPCTagNode AddTag(OPCControllerNode cn, string name, TagEnum type)
+        internal static OPCTagNode AddTag(OPCControllerNode cn, string name, TagEnum type)
         {
             OPCTagNode tn = new OPCTagNode(name);
             cn.Nodes.Add(tn);
