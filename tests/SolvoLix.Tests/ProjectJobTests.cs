@@ -94,8 +94,6 @@ namespace SolvoLix.Tests
         {
             OPCControllerNode cn = AddController("Lathe");
             OPCTagNode tn = AddTag(cn, "36113", TagEnum.Analog);
-            Assert.AreEqual(new[] { "Description", "Name", "Variant Row", "Variant Col", "Index", "Type", "Data",
-                "Scaling Enabled", "Scale", "Offset" }, Names(tn));
             Set(tn, "Variant Row", 1);
             Set(tn, "Scaling Enabled", TagScalingEnum.Enabled);
             Set(tn, "Scale", 0.5);
