@@ -408,7 +408,7 @@ namespace LorriRio
         private VARIANT_STORAGE readVariantStorage(BinaryReader br)
         {
             // The reply bytes are copied into unmanaged memory and marshalled into the struct. The
-            // sequential layout of VARIANT_STORAGE defines which byte goes to which field.
+            // explicit (wire) layout of VARIANT_STORAGE defines which byte goes to which field.
             byte[] buff = br.ReadBytes(Marshal.SizeOf(typeof(VARIANT_STORAGE)));
             int size = Marshal.SizeOf(typeof(VARIANT_STORAGE));
             IntPtr ptr = Marshal.AllocHGlobal(size);
