@@ -54,7 +54,7 @@ namespace LorriRio
             get
             {
                 // Clears both flag bits, leaving only the value type for comparison with
-                // WinPmacVariantTypes.
+                // BinaryConnection's VARIANT_* constants.
                 return SymbolType & (~BinaryConnection.ISREGISTER) & (~BinaryConnection.ISAXISREG);
             }
         }

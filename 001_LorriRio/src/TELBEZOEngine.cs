@@ -451,7 +451,7 @@ namespace LorriRio
 			return _regnum;
 		}
 		/// <summary>
-		/// Same mapping for values, using the Int32 range and error kind Value.
+		/// Same mapping for values, using the Int32 range and error INVALID_DATA.
 		/// </summary>
 		public static Int32 _ConvertToValue(Object _val) {
 			if(_val==null) throw new DataError(DataError.INVALID_DATA);

@@ -5,7 +5,7 @@ namespace SolvoLix
 {
 	static class Program
 	{
-		/// <summary>COM starts the server with -Embedding: it then runs without a window or questions.</summary>
+		/// <summary>COM starts the server with -Embedding: it then runs without a window.</summary>
 		[STAThread]
 		static void Main(string[] args)
 		{

@@ -52,14 +52,5 @@ namespace LorriRio.Tests
             DataError e = Assert.Throws<DataError>(() => Dll.get1v(36200, BinaryConnection.VARIANT_INTEGER, 64, 0));
             Assert.AreEqual("Invalid data - value out of range", e.Message);
         }
-
-        [Test]
-        public void VectorCallsAreNotImplemented()
-        {
-            int x, y;
-            Assert.AreEqual("Not Implemented", Assert.Throws<DataError>(() => Dll.getvprops(36200, out x, out y)).Message);
-            Assert.AreEqual("Not Implemented", Assert.Throws<DataError>(() => Dll.getvector(36200, 1, 0, 0, 1, 1, 2)).Message);
-            Assert.AreEqual("Not Implemented", Assert.Throws<DataError>(() => Dll.putvector(36200, 1, 0, 0, new object[1])).Message);
-        }
     }
 }

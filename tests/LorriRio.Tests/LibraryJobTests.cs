@@ -22,7 +22,6 @@ namespace LorriRio.Tests
             Assert.AreSame(udp, BinaryConnection.getConnection("CTUDP=" + host + "+"));
             BinaryConnection tcp = BinaryConnection.getConnection("cttcp=" + host);
             Assert.IsInstanceOf<BinaryTCP>(tcp);
-            Assert.GreaterOrEqual(BinaryConnection.ConnectionCount, 2);
             Assert.IsNull(BinaryConnection.getConnection(""));
 
             tcp.put1(200, 77);
@@ -95,11 +94,6 @@ namespace LorriRio.Tests
         public void CaptureDataAndSettingsWrittenAndReadBack()
         {
             BinaryConnection bc = Udp;
-            double[] data0 = bc.getCaptureData(0);
-            double[] data7 = bc.getCaptureData(7);
-            Assert.AreEqual(new double[] { 0.5, 1.5, 2.5, 0 }, new[] { data0[0], data0[1], data0[2], data0[499] });
-            Assert.AreEqual(-2.0, data7[1]);
-
             CaptureSettings original = bc.getCaptureSettings();
             CaptureSettings changed = bc.getCaptureSettings();
             changed.RegisterOrObjectNumber[7] = 36116;

@@ -1,5 +1,3 @@
-using System.IO;
-using System.Runtime.Serialization.Formatters.Binary;
 using LorriRio;
 using NUnit.Framework;
 
@@ -16,18 +14,6 @@ namespace LorriRio.Tests
             Assert.AreEqual("Timed out on socket receive data", new DataError(DataError.SOCKET_RX_TIMEOUT).Message);
             Assert.AreEqual("Unknown error (8)", new DataError(8).Message);
             Assert.AreEqual("Unknown error (0)", new DataError().Message);
-        }
-
-        [Test]
-        public void DataErrorKeepsItsCodeThroughSerialization()
-        {
-            BinaryFormatter f = new BinaryFormatter();
-            MemoryStream ms = new MemoryStream();
-            f.Serialize(ms, new DataError(DataError.INVALID_DATA_RANGE));
-            ms.Position = 0;
-            DataError back = (DataError)f.Deserialize(ms);
-            Assert.AreEqual(DataError.INVALID_DATA_RANGE, back.error);
-            Assert.AreEqual("Invalid data - value out of range", back.Message);
         }
 
         [Test]

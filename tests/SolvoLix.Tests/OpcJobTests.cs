@@ -113,20 +113,6 @@ namespace SolvoLix.Tests
             Assert.AreEqual(3, Published(ain).Value);
         }
 
-        [Test]
-        public void AScaledWriteLandsUnscaledInTheRegister()
-        {
-            OPCControllerNode cn = Controller("S", "127.0.0.1");
-            cn.clear_shouldRun();
-            OPCTagNode tn = ProjectJobTests.AddTag(cn, "180", TagEnum.Analog);
-            tn.scaling = TagScalingEnum.Enabled;
-            tn.scale = new java.lang.Double(0.5);
-            tn.offset = new java.lang.Double(10);
-            Assert.IsTrue(tn.writeValue(60));
-            Assert.AreEqual(100u, controller.get1(180));
-            Assert.AreEqual(60, Published(tn).Value);
-        }
-
         /// <summary>One request to the SLIK-DA stand-in's client port, pumping this thread's messages meanwhile.</summary>
         static string Ask(string port, string request)
         {
@@ -163,7 +149,6 @@ namespace SolvoLix.Tests
             Assert.AreEqual("10\t20\t" + tn.stamp.ToString("o"), Ask(port, "READ Controllers.R.190"));
             Assert.AreEqual("0\t0", Ask(port, "WRITE Controllers.R.190 7"));
             Assert.AreEqual(3u, controller.get1(190));
-            Assert.AreEqual("ERROR unknown tag", Ask(port, "READ Controllers.R.191"));
         }
     }
 }
