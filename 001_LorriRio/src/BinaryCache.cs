@@ -25,8 +25,9 @@ namespace LorriRio
         internal BinaryConnection bc = null;
         public Dictionary<Object, CachedValue> cache = null;
         /// <summary>
-        /// Readers add new keys here under a lock. The worker thread alone owns cache and merges
-        /// newcache in each cycle.
+        /// Readers add new keys here under a lock. The worker thread alone adds and removes keys of
+        /// cache, under lock(cache) so that readers never look up a key while it changes, and
+        /// merges newcache in each cycle.
         /// </summary>
         public Dictionary<Object, CachedValue> newcache = null;
         private double msreg = 0;
@@ -93,28 +94,31 @@ namespace LorriRio
                 if (reqs.Count > 0) processRequests(reqs, rems);
                 // Removals are made after enumeration, because a Dictionary cannot change while it
                 // is being enumerated.
-                foreach (Object r in rems) cache.Remove(r);
-                List<Object> remove = new List<Object>();
-                DateTime tif = DateTime.Now;
-                foreach (Object r in cache.Keys)
+                lock (cache)
                 {
-                    TimeSpan ttif = tif - cache[r].lastreq;
-                    if ((ttif.TotalMilliseconds >= DELTA_DELETE)) remove.Add(r);
-                }
-                foreach (Object r in remove) cache.Remove(r);
-                lock (newcache)
-                {
-                    foreach (Object r in newcache.Keys)
-                        if (!cache.ContainsKey(r))
-                            cache[r] = newcache[r];
-                        else
-                        {
-                            // An existing entry keeps its value and takes only the newer
-                            // timestamp.
-                            if (newcache[r].timestamp > cache[r].timestamp)
-                                cache[r].timestamp = newcache[r].timestamp;
-                        }
-                    newcache.Clear();
+                    foreach (Object r in rems) cache.Remove(r);
+                    List<Object> remove = new List<Object>();
+                    DateTime tif = DateTime.Now;
+                    foreach (Object r in cache.Keys)
+                    {
+                        TimeSpan ttif = tif - cache[r].lastreq;
+                        if ((ttif.TotalMilliseconds >= DELTA_DELETE)) remove.Add(r);
+                    }
+                    foreach (Object r in remove) cache.Remove(r);
+                    lock (newcache)
+                    {
+                        foreach (Object r in newcache.Keys)
+                            if (!cache.ContainsKey(r))
+                                cache[r] = newcache[r];
+                            else
+                            {
+                                // An existing entry keeps its value and takes only the newer
+                                // timestamp.
+                                if (newcache[r].timestamp > cache[r].timestamp)
+                                    cache[r].timestamp = newcache[r].timestamp;
+                            }
+                        newcache.Clear();
+                    }
                 }
                 DateTime tend = DateTime.Now;
                 TimeSpan tdel = tend - tstart;
@@ -183,7 +187,8 @@ namespace LorriRio
         public override Object get1(Object _reg)
         {
             CachedValue cv;
-            bool exists = cache.TryGetValue(_reg, out cv);
+            bool exists;
+            lock (cache) exists = cache.TryGetValue(_reg, out cv);
             if (!exists)
             {
                 CachedValue d = new CachedValue();

@@ -352,7 +352,7 @@ namespace LorriRio
 		/*
 		 *	function: isbad()
 		 *	purpose: checks Connection socket info; returns TRUE if there is no
-		 *	connection, the info can't be read, or the connected flag is set.
+		 *	connection, the info can't be read, or the connected flag is clear.
 		 */
 		internal bool isbad()
 		{
@@ -380,8 +380,8 @@ namespace LorriRio
 			Marshal.FreeCoTaskMem(p);
 
 			// Returns true when there is no connection, when the info can't be read, or when the
-			// byte at offset 16 is nonzero.
-			return info.connected!=0;
+			// byte at offset 16 is zero.
+			return info.connected==0;
 		}
 		#endregion
 
@@ -396,24 +396,27 @@ namespace LorriRio
 			UInt16 _reg2 = _ConvertToRegisterNumber(_reg);
 			uint Value;
 
-			uint retval = CtGetRegister(connectionID, _reg2, out Value);
-			if (retval == 0)
+			lock (libSync)
 			{
-				uint err=errorCode();
-				// An out-of-range index is a caller error, so it is reported without trying to
-				// reconnect.
-				if (err==ERROR_CT_RANGE)
+				uint retval = CtGetRegister(connectionID, _reg2, out Value);
+				if (retval == 0)
 				{
-					throw new DataError(DataError.INVALID_DATA_RANGE);
+					uint err=errorCode();
+					// An out-of-range index is a caller error, so it is reported without trying to
+					// reconnect.
+					if (err==ERROR_CT_RANGE)
+					{
+						throw new DataError(DataError.INVALID_DATA_RANGE);
+					}
+					if (ourconnType!=2)		// Named pipe link does not retry/reconnect at this stage.
+					{
+						if (isbad())		// May need to reconnect...
+							reconnect();	// Will throw on failure...
+					}
+					throw new DataError(DataError.NO_DATA_RECEIVED);
 				}
-				if (ourconnType!=2)		// Named pipe link does not retry/reconnect at this stage.
-				{
-					if (isbad())		// May need to reconnect...
-						reconnect();	// Will throw on failure...
-				}
-				throw new DataError(DataError.NO_DATA_RECEIVED);
+				return Value;		// Automatically converted to Object
 			}
-			return Value;		// Automatically converted to Object
 		}
 
 		/* =================================================================
@@ -543,7 +546,7 @@ namespace LorriRio
 		public override unsafe Object get1v(int _reg, int type, int x, int y)
 		{
 			if (connectionID == 0)
-				return true;
+				throw new DataError(DataError.DLL_CONNECTION_ERROR);
 
 			CT_VARIANT v = new CT_VARIANT();
 			IntPtr p = Marshal.AllocCoTaskMem(Marshal.SizeOf(typeof(CT_VARIANT)));
@@ -560,19 +563,22 @@ namespace LorriRio
 
 			Marshal.StructureToPtr(v, p, false);	// brutal copy
 
-			bool success=(CtGetVRegister(connectionID, p)!=0);
-
-			if (!success)	// TTFN
+			lock (libSync)
 			{
-				Marshal.FreeCoTaskMem(p);
+				bool success=(CtGetVRegister(connectionID, p)!=0);
 
-				uint err=errorCode();
-				if (err==ERROR_CT_RANGE)
+				if (!success)	// TTFN
 				{
-					throw new DataError(DataError.INVALID_DATA_RANGE);
-				}
+					Marshal.FreeCoTaskMem(p);
 
-				return null;
+					uint err=errorCode();
+					if (err==ERROR_CT_RANGE)
+					{
+						throw new DataError(DataError.INVALID_DATA_RANGE);
+					}
+
+					return null;
+				}
 			}
 			
 			// Ruffle out the items and produce a return value.
@@ -614,8 +620,11 @@ namespace LorriRio
 					case VARIANT_INTEGER:	
 						o = v.IntegerIntVar; 
 						break;
-					// Any type other than the four handled above, such as VARIANT_UINTEGER, yields
-					// a boxed int 0.
+					// The library keeps an unsigned value in the same 4-byte integer field.
+					case VARIANT_UINTEGER:
+						o = (uint)v.IntegerIntVar;
+						break;
+					// Any type other than the five handled above yields a boxed int 0.
 					default:				
 						int nn = 0; 
 						o = nn; 
@@ -638,7 +647,7 @@ namespace LorriRio
 		public override unsafe void put1v(int _reg, int type, int x, int y, Object _val)
 		{
 			if (connectionID == 0)
-				return;
+				throw new DataError(DataError.DLL_CONNECTION_ERROR);
 
 			CT_VARIANT v = new CT_VARIANT();
 			IntPtr p = Marshal.AllocCoTaskMem(Marshal.SizeOf(typeof(CT_VARIANT)));
@@ -688,11 +697,15 @@ namespace LorriRio
 	
 			Marshal.StructureToPtr(v, p, false);	// brutal copy
 
-			bool success=(CtSetVRegister(connectionID, p)!=0);
-			if (!success)	// TTFN
+			lock (libSync)
 			{
-				Marshal.FreeCoTaskMem(p);
-				return;
+				bool success=(CtSetVRegister(connectionID, p)!=0);
+				if (!success)	// TTFN
+				{
+					Marshal.FreeCoTaskMem(p);
+					// A refused write is reported like a refused read: an out-of-range index as such.
+					throw new DataError(errorCode()==ERROR_CT_RANGE ? DataError.INVALID_DATA_RANGE : DataError.NO_DATA_RECEIVED);
+				}
 			}
 			Marshal.FreeCoTaskMem(p);
 		}

@@ -315,7 +315,7 @@ namespace LorriRio
                 return null;
             else if (_reg.Length == 0)
                 return new object[0];
-            else if (_reg.Length == 1)
+            else if (_reg.Length == 1 && size <= 1)
                 return new object[] { get1(_reg[0]) };
 
             try
@@ -411,6 +411,8 @@ namespace LorriRio
             // explicit (wire) layout of VARIANT_STORAGE defines which byte goes to which field.
             byte[] buff = br.ReadBytes(Marshal.SizeOf(typeof(VARIANT_STORAGE)));
             int size = Marshal.SizeOf(typeof(VARIANT_STORAGE));
+            // A reply shorter than the struct leaves the remaining fields 0.
+            Array.Resize(ref buff, size);
             IntPtr ptr = Marshal.AllocHGlobal(size);
             Marshal.Copy(buff, 0, ptr, buff.Length);
             VARIANT_STORAGE variant = (VARIANT_STORAGE)Marshal.PtrToStructure(ptr, typeof(VARIANT_STORAGE));
@@ -455,6 +457,7 @@ namespace LorriRio
             debugState = 101;
             int size = Marshal.SizeOf(typeof(VARIANT_STORAGE_BLOCK));
 			debugLength = buff.Length;
+            Array.Resize(ref buff, size);
             IntPtr ptr = Marshal.AllocHGlobal(size);
             debugState = 102;
             Marshal.Copy(buff, 0, ptr, buff.Length);
@@ -695,7 +698,7 @@ namespace LorriRio
 
         /// <summary>
         /// Reads n cells starting at (x, y), moving by xinc and yinc. Any failure drains the socket
-        /// and returns null instead of throwing.
+        /// and throws a DataError: the controller's own fault, or an unknown error.
         /// </summary>
         public override unsafe object[] getvector(int _reg, int type, int x, int y, int xinc, int yinc, int n)
         {
@@ -743,7 +746,7 @@ namespace LorriRio
 					byte[] data = this.readFromStream();
 					debugState = 27;
 					if (data == null)
-						return null;
+						throw new DataError();
 					BinaryReader br = this.checkReceivedHeader(data, TID);
 					debugState = 28;
 					// checkReceivedHeader returns a reader or throws, so br is never null here.
@@ -785,10 +788,11 @@ namespace LorriRio
 					return retval;
 				}
 			}
+			catch (DataError de) { flush(); throw de; }
 			catch (Exception)
 			{
 				flush();
-				return null;
+				throw new DataError();
 			}
         }
         //Number of cells of the given type that fit in a VARIANT_STORAGE_BLOCK

@@ -41,7 +41,7 @@ namespace LorriRio
             // reconnect swallows its own failures, so the Connected check below is the only way a
             // failed first connect becomes an exception.
             reconnect();
-            if (!skt.Connected) throw new DataError(DataError.TCP_CONNECT_ERROR);
+            if (!skt.Connected) { skt.Close(); throw new DataError(DataError.TCP_CONNECT_ERROR); }
         }
 
         /// <summary>
@@ -76,7 +76,8 @@ namespace LorriRio
                 // Every packet starts with an 8 byte header whose last two bytes hold the payload
                 // length, low byte first.
                 byte[] header = new byte[8];
-                int r = stream.Read(header, 0, header.Length);
+                int r = 0, n;
+                while (r < 8 && (n = stream.Read(header, r, 8 - r)) > 0) r += n;
                 if (r != 8)
                 {
                     flush();
@@ -87,9 +88,11 @@ namespace LorriRio
                 int dataLength = header[6] + header[7] * 256;
                 byte[] data = new byte[8 + dataLength];
                 Buffer.BlockCopy(header, 0, data, 0, 8);
-                // A single Read may return fewer bytes than asked. A short read is treated as a
-                // bad packet and the rest of the stream is flushed.
-                int r1 = stream.Read(data, 8, dataLength);
+                // A single Read may return fewer bytes than asked, so it is repeated until the
+                // payload is complete. A stream that ends first is treated as a bad packet and the
+                // rest of the stream is flushed.
+                int r1 = 0;
+                while (r1 < dataLength && (n = stream.Read(data, 8 + r1, dataLength - r1)) > 0) r1 += n;
                 if (r1 != dataLength)
                 {
                     flush();

@@ -75,10 +75,13 @@ namespace LorriRio
             try
             {
                 bool oldindy = true;
+                // Receive sets its argument to the sender, so endpoint (where requests go) is not
+                // passed to it.
+                IPEndPoint sender = new IPEndPoint(address, binaryPort);
                 while (oldindy)
                 {
                     oldindy = false;
-                    while (skt.Available > 0) { skt.Receive(ref endpoint); oldindy = true; }
+                    while (skt.Available > 0) { skt.Receive(ref sender); oldindy = true; }
 
                     Application.DoEvents();
                     System.Threading.Thread.Sleep(100);

@@ -120,9 +120,10 @@ namespace LorriRio
 		{
 			List<string> lstIPs = new List<string>();
 			String s = "TELBEZO_DISCOVERY_REQUEST V1.00: Port - " + 21892 + ".";
+			UdpClient udp = null;
 			try
 			{
-				UdpClient udp = new UdpClient(21892);
+				udp = new UdpClient(21892);
 				udp.EnableBroadcast = true;
 				udp.Client.ReceiveTimeout = 1000;									// Give the controllers about a second to respond.
 				byte[] sendbuf = Encoding.ASCII.GetBytes(s);						// Convert Strings to ASCII bytes for transmission.
@@ -153,7 +154,8 @@ namespace LorriRio
 			catch (System.Exception)
 			{
 				// Any failure, such as the port already being bound, gives an empty list rather
-				// than a partial one.
+				// than a partial one, and frees the port for the next discovery.
+				if (udp != null) udp.Close();
 				lstIPs = new List<string>();						// Clear results.
 			}
 			return lstIPs.ToArray();
@@ -551,9 +553,9 @@ namespace LorriRio
 					item=getConnection(host);
 					if(null==item)
 						return null;
-					// Removes the host entry from the direct table so that the BinaryCache wrapper
-					// holds the connection it was built on.
-					connections.Remove(host);
+					// Removes the host entry (keyed by its toLogicalType name) from the direct table
+					// so that the BinaryCache wrapper holds the connection it was built on.
+					connections.Remove(toLogicalType(host));
 					BinaryCache cache=new BinaryCache(item,canReadMultiple);
 					cachedconnections[host+((canReadMultiple)?'+':'-')]=cache;
 					return cache;

@@ -42,6 +42,8 @@ namespace LorriRio.Tests
             Assert.AreEqual(1.25f, bc.get1v(36201, BinaryConnection.VARIANT_FLOAT, 0, 0));
             Assert.AreEqual(2.5e-10, bc.get1v(36202, BinaryConnection.VARIANT_DOUBLE, 63, 63));
             Assert.AreEqual("hello", bc.get1v(36203, BinaryConnection.VARIANT_STRING, 2, 0));
+            bc.put1v(36204, BinaryConnection.VARIANT_UINTEGER, 0, 1, 7u);
+            Assert.AreEqual(7u, bc.get1v(36204, BinaryConnection.VARIANT_UINTEGER, 0, 1));
             Assert.AreEqual(DataError.BAD_DATA_RECEIVED,
                 Assert.Throws<DataError>(() => bc.put1v(36203, BinaryConnection.VARIANT_STRING, 0, 0, 5)).error);
         }
@@ -51,6 +53,8 @@ namespace LorriRio.Tests
         {
             DataError e = Assert.Throws<DataError>(() => Dll.get1v(36200, BinaryConnection.VARIANT_INTEGER, 64, 0));
             Assert.AreEqual("Invalid data - value out of range", e.Message);
+            e = Assert.Throws<DataError>(() => Dll.put1v(36200, BinaryConnection.VARIANT_INTEGER, 0, 64, 1));
+            Assert.AreEqual(DataError.INVALID_DATA_RANGE, e.error);
         }
     }
 }

@@ -1,5 +1,8 @@
 using System;
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using NUnit.Framework;
@@ -29,6 +32,30 @@ namespace LorriRio.Tests
             Assert.AreEqual(77u, tcp.get1(200));
             object[] column = tcp.getvector(36112, BinaryConnection.VARIANT_DOUBLE, 0, 1, 1, 0, 20);
             Assert.AreEqual(19.5, column[19]);
+
+            // A reply that reaches TCP in two segments is read whole.
+            TcpListener peer = new TcpListener(IPAddress.Parse("127.0.0.4"), 6000);
+            peer.Start();
+            try
+            {
+                Thread answer = new Thread(() => {
+                    using (TcpClient c = peer.AcceptTcpClient())
+                    {
+                        NetworkStream s = c.GetStream();
+                        byte[] request = new byte[15];
+                        s.Read(request, 0, request.Length);
+                        byte[] reply = { 4, 0, request[2], request[3], 21, 0, 6, 0, 1, 0, 42, 0, 0, 0 };
+                        s.Write(reply, 0, 10);
+                        Thread.Sleep(200);
+                        s.Write(reply, 10, 4);
+                        Thread.Sleep(200);
+                    }
+                });
+                answer.Start();
+                Assert.AreEqual(42u, BinaryConnection.getConnection("cttcp=127.0.0.4").get1(1));
+                answer.Join();
+            }
+            finally { peer.Stop(); }
         }
 
         [Test]
@@ -38,6 +65,16 @@ namespace LorriRio.Tests
             Udp.put1("101", -1);
             Assert.AreEqual(1234u, Udp.get1(100));
             Assert.AreEqual(uint.MaxValue, Udp.get1("101"));
+
+            // A stray datagram drained after a failed call does not redirect later requests.
+            BinaryUDP udp = new BinaryUDP(host);
+            udp.put1(102, 7);
+            UdpClient skt = (UdpClient)typeof(BinaryUDP).GetField("skt", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(udp);
+            using (UdpClient stray = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+                stray.Send(new byte[] { 1 }, 1, new IPEndPoint(IPAddress.Loopback, ((IPEndPoint)skt.Client.LocalEndPoint).Port));
+            Thread.Sleep(100);
+            Assert.Throws<DataError>(() => udp.get1(null));
+            Assert.AreEqual(7u, udp.get1(102));
         }
 
         [Test]
@@ -48,6 +85,7 @@ namespace LorriRio.Tests
             Udp.put1(112, 12);
             Assert.AreEqual(new object[] { 10u, 11u, 12u }, Udp.getN(new object[] { 110, 111, 112 }));
             Assert.AreEqual(new object[] { 10u, 11u, 11u }, Udp.getNX(new int[] { 110, 111 }, 3));
+            Assert.AreEqual(new object[] { 12u, 12u, 12u }, Udp.getNX(new int[] { 112 }, 3));
         }
 
         [Test]
@@ -142,8 +180,11 @@ namespace LorriRio.Tests
         public void CachedConnectionTurnsFromNullToTheRegister()
         {
             Udp.put1(120, 5);
+            int count = BinaryConnection.ConnectionCount;
             BinaryConnection cache = BinaryConnection.getCachedConnection(host, true);
             Assert.IsInstanceOf<BinaryCache>(cache);
+            // The direct connection moves into the cache; it is not also kept in the direct table.
+            Assert.AreEqual(count, BinaryConnection.ConnectionCount);
             Assert.IsNull(cache.get1(120));
             object v = null;
             for (int i = 0; i < 50 && v == null; i++) { Thread.Sleep(100); v = cache.get1(120); }
@@ -167,6 +208,8 @@ namespace LorriRio.Tests
             e = Assert.Throws<DataError>(() => Udp.put1v(36112, BinaryConnection.VARIANT_INTEGER, 0, 0, 1));
             Assert.AreEqual(DataError.INVALID_DATA, e.error);
             e = Assert.Throws<DataError>(() => Udp.putvector(36113, BinaryConnection.VARIANT_FLOAT, 0, 0, new object[] { 1f }));
+            Assert.AreEqual(DataError.INVALID_DATA, e.error);
+            e = Assert.Throws<DataError>(() => Udp.getvarray(36114, BinaryConnection.VARIANT_INTEGER));
             Assert.AreEqual(DataError.INVALID_DATA, e.error);
         }
 
