@@ -130,9 +130,9 @@ public class MainForm : System.Windows.Forms.Form
 
 		// Other classes reach the form through this static handle from here on.
 		mf = this;
-		// OpenOrCreate starts writing at offset 0 without truncating, so text from an earlier,
-		// longer log can remain after the new output.
-		filelog = new System.IO.FileStream("SOLVOLIX.log", System.IO.FileMode.OpenOrCreate);
+		// Create truncates the log of the previous run, so none of its text remains after the new
+		// output.
+		filelog = new System.IO.FileStream("SOLVOLIX.log", System.IO.FileMode.Create);
 		tracer = new System.Diagnostics.TextWriterTraceListener(filelog);
 		Trace.AutoFlush = true;
 		Trace.Listeners.Add(tracer);
@@ -829,6 +829,9 @@ public class MainForm : System.Windows.Forms.Form
 		SaviorClass.Savior.Save(settings, @"Software\TELBEZO\SolvoLix");
 
 		tracer.Flush();
+		// The listener goes before its stream closes, so what the shutdown below still logs (a
+		// client's disconnect) is not written to a closed file.
+		Trace.Listeners.Remove(tracer);
 		filelog.Close();
 		sbTimer.Enabled = false;
 
@@ -1164,20 +1167,21 @@ public class MainForm : System.Windows.Forms.Form
 			object val=((object[])eventArgs.Values)[i];
 
 			// UserData links the SLIK tag to its tree node. A tag with no node is marked with
-			// quality 192 and the "unknown error" code.
+			// bad quality (0) and the "unknown error" code.
 			OPCTagNode tn=(OPCTagNode)tag.UserData;
 			if (tn == null)	
 			{
-				tag.SetVQT(DefaultValues.SetVQT_Value, (short)192/*OPCDA_QUALITY.OPC_QUALITY_BAD*/, DefaultValues.SetVQT_Timestamp);
+				tag.SetVQT(DefaultValues.SetVQT_Value, (short)0/*OPCDA_QUALITY.OPC_QUALITY_BAD*/, DefaultValues.SetVQT_Timestamp);
 				eventArgs.Errors[i] = unchecked((NDI.SLIKDA.Interop.OPCDAErrorsEnum)(-2147467259)); //Unknown error
 				continue;
 			}
 
 			object actual=null;
+			eventArgs.Errors[i] = unchecked((NDI.SLIKDA.Interop.OPCDAErrorsEnum)(-2147467259)); //Unknown error until written
 
-			// The client value is converted to the node's data type. A conversion that throws
-			// InvalidCastException skips this tag without calling writeValue, leaving Errors[i] as
-			// supplied.
+			// The client value is converted to the node's data type. A conversion that fails (a
+			// value of another type, text that is no number, or a number out of range) skips this
+			// tag without calling writeValue, leaving Errors[i] the unknown error.
 			switch(tn.data)
 			{
 				case Util.TagDataEnum.single:
@@ -1187,7 +1191,7 @@ public class MainForm : System.Windows.Forms.Form
 						actual = f;
 						writeDebug("OnWrite INFO: writing value " + f + " for tag " + tag.Name);
 					}
-					catch(InvalidCastException ie)
+					catch(Exception ie)
 					{
 						if (val == null)
 							writeDebug("OnWrite ERROR: NULL value for tag " + tag.Name);
@@ -1203,7 +1207,7 @@ public class MainForm : System.Windows.Forms.Form
 						actual = d;
 						writeDebug("OnWrite INFO: writing value " + d + " for tag " + tag.Name);
 					}
-					catch(InvalidCastException ie)
+					catch(Exception ie)
 					{
 						if (val == null)
 							writeDebug("OnWrite ERROR: NULL value for tag " + tag.Name);
@@ -1236,7 +1240,7 @@ public class MainForm : System.Windows.Forms.Form
 						actual = f;
 						writeDebug("OnWrite INFO: writing value " + f + " for tag " + tag.Name);
 					}
-					catch(InvalidCastException ie)
+					catch(Exception ie)
 					{
 						if (val == null)
 							writeDebug("OnWrite ERROR: NULL value for tag " + tag.Name);
@@ -1267,7 +1271,7 @@ public class MainForm : System.Windows.Forms.Form
 			OPCTagNode tn = (OPCTagNode)tag.UserData;
 			if (tn == null)	
 			{
-				tag.SetVQT(DefaultValues.SetVQT_Value, (short)192/*OPCDA_QUALITY.OPC_QUALITY_BAD*/, DefaultValues.SetVQT_Timestamp);
+				tag.SetVQT(DefaultValues.SetVQT_Value, (short)0/*OPCDA_QUALITY.OPC_QUALITY_BAD*/, DefaultValues.SetVQT_Timestamp);
 				continue;
 			}//bad value
 
@@ -1895,6 +1899,10 @@ public class MainForm : System.Windows.Forms.Form
 			{
 				MessageBox.Show(this, "Warning - could not import from CSV: " + x.Message, "SolvoLix", MessageBoxButtons.OK);
 			}
+			catch (FormatException x)	// an index that is no number
+			{
+				MessageBox.Show(this, "Warning - could not import from CSV: " + x.Message, "SolvoLix", MessageBoxButtons.OK);
+			}
 
 			
 		}//end of if OK
@@ -1919,20 +1927,26 @@ public class MainForm : System.Windows.Forms.Form
 			{
 				CSVWriter sw = new CSVWriter(new java.io.FileWriter(filename));
 
-				TreeNodeCollection tc = cn.Nodes;
-				for (int i = 0; i < tc.Count; i++)
+				try
 				{
-					TreeNode tn = tc[i];
-					if (tn is OPCTagNode)
+					TreeNodeCollection tc = cn.Nodes;
+					for (int i = 0; i < tc.Count; i++)
 					{
-						OPCTagNode otn = (OPCTagNode) tn;
-						// Each tag becomes one row in getCSVData's layout, which import reads back
-						// as name, index and full type name.
-						sw.writeNext(otn.getCSVData());
-					}
-				}//end of for - for each tag
-
-				sw.close();
+						TreeNode tn = tc[i];
+						if (tn is OPCTagNode)
+						{
+							OPCTagNode otn = (OPCTagNode) tn;
+							// Each tag becomes one row in getCSVData's layout, which import reads back
+							// as name, index and full type name.
+							sw.writeNext(otn.getCSVData());
+						}
+					}//end of for - for each tag
+				}
+				finally
+				{
+					// A row that cannot be written still leaves the file closed.
+					sw.close();
+				}
 			}
 			catch (java.io.IOException x)
 			{

@@ -215,7 +215,9 @@ public class OPCRootNode : PropertyTreeNode, ISerializable, IDeserializationCall
 						catch (SerializationException sere) {
 						    retComplete = false;
 						}
+						finally {
             stream.Close();
+						}
 				}
 				catch (Exception e) {
 				    retComplete = false;
@@ -232,15 +234,34 @@ public class OPCRootNode : PropertyTreeNode, ISerializable, IDeserializationCall
         OPCRootNode retRootNode = null;
         try {
             IFormatter formatter = new SoapFormatter();
+            // A project file may name only the project's own node types.
+            formatter.Binder = new ProjectBinder();
             Stream stream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read);
-            Object formattedObj = formatter.Deserialize(stream);
-            stream.Close();
+            Object formattedObj;
+            try {
+                formattedObj = formatter.Deserialize(stream);
+            }
+            finally {
+                stream.Close();
+            }
             retRootNode = (OPCRootNode)formattedObj;
         }
         catch (Exception e) {
             return null;
         }
         return retRootNode;
+    }
+
+    // Binds the types a project file names: OPCRootNode, OPCControllerNode and OPCTagNode, no other.
+    class ProjectBinder : SerializationBinder
+    {
+        public override Type BindToType(string assemblyName, string typeName)
+        {
+            Type type = typeof(OPCRootNode).Assembly.GetType(typeName);
+            if (type != typeof(OPCRootNode) && type != typeof(OPCControllerNode) && type != typeof(OPCTagNode))
+                throw new SerializationException("Not a project type: " + typeName);
+            return type;
+        }
     }
 }
 }

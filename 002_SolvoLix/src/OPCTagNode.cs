@@ -546,10 +546,9 @@ public partial class OPCTagNode : PropertyTreeNode, ISerializable, IDeserializat
 				case (int) Util.TagEnum.Analog_Input :
 					break;
 				case (int) Util.TagEnum.Discrete :
-					// Discrete outputs go to register index+1000 and are reduced to 0 or 1.
-					// Unboxing with (int) requires a boxed int, so other boxed types throw
-					// InvalidCastException, which DataError does not catch.
-					this.putRegister(bc,index.intValue()+1000,((int) newValue==0)?0:1);
+					// Discrete outputs go to register index+1000 and are reduced to 0 or 1. The value
+					// is converted, as the other types' are, so a boolean or floating value is taken too.
+					this.putRegister(bc,index.intValue()+1000,(System.Convert.ToInt32(newValue)==0)?0:1);
 					break;
 				case (int) Util.TagEnum.Flag :
 					break;
@@ -562,7 +561,7 @@ public partial class OPCTagNode : PropertyTreeNode, ISerializable, IDeserializat
 					break;
 				case (int) Util.TagEnum.Discrete_Output :
 					// This type goes to register index+13200, as 0 or 1.
-					this.putRegister(bc,index.intValue()+13200,((int) newValue==0)?0:1);
+					this.putRegister(bc,index.intValue()+13200,(System.Convert.ToInt32(newValue)==0)?0:1);
 					break;
 				default :
 					return (false);

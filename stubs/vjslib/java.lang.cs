@@ -49,10 +49,14 @@ namespace java.lang
             this.value = value;
         }
 
-        /// <summary>Parses a decimal number as Java's Integer(String) does; other text is a FormatException.</summary>
+        /// <summary>
+        /// Parses a decimal number as Java's Integer(String) does; other text, a number out of range included, is
+        /// a FormatException.
+        /// </summary>
         public Integer(string s)
         {
-            value = int.Parse(s, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture);
+            try { value = int.Parse(s, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture); }
+            catch (global::System.OverflowException e) { throw new global::System.FormatException(e.Message, e); }
         }
 
         public int intValue()

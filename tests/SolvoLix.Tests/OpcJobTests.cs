@@ -111,6 +111,10 @@ namespace SolvoLix.Tests
             Assert.IsTrue(ain.writeValue(1234) && ProjectJobTests.AddTag(cn, "flag15", TagEnum.Flag).writeValue(1));
             Assert.AreEqual(new object[] { 1u, 0u, 99u, 3u, 0u }, controller.getN(new object[] { 1011, 13212, 8013, 12014, 2015 }));
             Assert.AreEqual(3, Published(ain).Value);
+            // Digital tags take a boolean or floating value as well.
+            Assert.IsTrue(ProjectJobTests.AddTag(cn, "din16", TagEnum.Discrete).writeValue(true));
+            Assert.IsTrue(ProjectJobTests.AddTag(cn, "dout17", TagEnum.Discrete_Output).writeValue(2.0));
+            Assert.AreEqual(new object[] { 1u, 1u }, controller.getN(new object[] { 1016, 13217 }));
         }
 
         /// <summary>One request to the SLIK-DA stand-in's client port, pumping this thread's messages meanwhile.</summary>
@@ -149,6 +153,15 @@ namespace SolvoLix.Tests
             Assert.AreEqual("10\t20\t" + tn.stamp.ToString("o"), Ask(port, "READ Controllers.R.190"));
             Assert.AreEqual("0\t0", Ask(port, "WRITE Controllers.R.190 7"));
             Assert.AreEqual(3u, controller.get1(190));
+            Assert.AreEqual("-2147467259\t0", Ask(port, "WRITE Controllers.R.190 seven"));
+
+            // A published tag with no node behind it is bad, on a write and on a read.
+            ISLIKTag loose = TagRuleTests.Form.slikda.SLIKTags.Add("Controllers.R.loose", 3, 1, 192, DateTime.Now, null);
+            Assert.AreEqual("-2147467259\t0", Ask(port, "WRITE Controllers.R.loose 1"));
+            Assert.AreEqual(0, loose.Quality);
+            loose.SetVQT(1, 192, DateTime.Now);
+            StringAssert.StartsWith("1\t0\t", Ask(port, "READ Controllers.R.loose"));
+            TagRuleTests.Form.slikda.SLIKTags.Remove("Controllers.R.loose");
         }
     }
 }
