@@ -98,11 +98,11 @@ namespace LorriRio
                 {
                     foreach (Object r in rems) cache.Remove(r);
                     List<Object> remove = new List<Object>();
-                    DateTime tif = DateTime.Now;
+                    DateTime now = DateTime.Now;
                     foreach (Object r in cache.Keys)
                     {
-                        TimeSpan ttif = tif - cache[r].lastreq;
-                        if ((ttif.TotalMilliseconds >= DELTA_DELETE)) remove.Add(r);
+                        TimeSpan idle = now - cache[r].lastreq;
+                        if (idle.TotalMilliseconds >= DELTA_DELETE) remove.Add(r);
                     }
                     foreach (Object r in remove) cache.Remove(r);
                     lock (newcache)
@@ -124,14 +124,14 @@ namespace LorriRio
                 TimeSpan tdel = tend - tstart;
                 if (csz > 0)
                 {
-                    double z = (double)tdel.TotalMilliseconds / csz;
+                    double z = tdel.TotalMilliseconds / csz;
                     // Exponential moving average of milliseconds per key. For example z=2 with an
                     // old value of 1 gives 0.1*2 + 0.9*1 = 1.1.
                     msreg = 0.1 * z + 0.9 * msreg;
                 }
-                // When the cache is empty, QS4_CAPTURE_DEPTH is used as the sleep in milliseconds.
-                // Otherwise the next cycle starts almost at once.
-                Thread.Sleep(csz == 0 ? QS4_CAPTURE_DEPTH : 1);
+                // When the cache is empty the next cycle waits 500 ms. Otherwise it starts almost at
+                // once.
+                Thread.Sleep(csz == 0 ? 500 : 1);
             }
         }
 

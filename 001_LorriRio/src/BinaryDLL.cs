@@ -14,16 +14,6 @@ namespace LorriRio
 
 
 		public const int VARIANT_MAX_STRING = 223;
-		/// <summary>
-		/// The type codes are separate bits; VARIANT_ANY (-1) has every bit set.
-		/// </summary>
-		public const int VARIANT_ANY  = (-1);
-		public const int VARIANT_INTEGER = 0x0001;
-		public const int VARIANT_UINTEGER = 0x0002;
-		public const int VARIANT_STRING = 0x0004;
-		public const int VARIANT_FLOAT = 0x0008;
-		public const int VARIANT_DOUBLE = 0x0010;
-		public const int VARIANT_BYTE = 0x00080000;
 		private const int ERROR_CT_RANGE = 216;			// IndexRow or IndexCol is out of range.
 
 		public int IntegerIntVar;
@@ -524,14 +514,10 @@ namespace LorriRio
 			UInt16 _reg2 = _ConvertToRegisterNumber(_reg);
 			int _val2 = _ConvertToValue(_val);
 
-			int errStage = 0;
-
 			lock (libSync)
 			{
-				errStage = 1;
 				if (CtPutRegister(connectionID, _reg2, _val2) == 0)
 				{
-					errStage = 0;
 					if (ourconnType != 2)		// Named pipe link does not retry/reconnect at this stage.
 					{
 						if (isbad())		// May need to reconnect...
@@ -539,7 +525,6 @@ namespace LorriRio
 					}
 					throw new DataError(DataError.NO_DATA_RECEIVED);
 				}
-				errStage = 0;
 			}
 		}
 
@@ -626,8 +611,7 @@ namespace LorriRio
 						break;
 					// Any type other than the five handled above yields a boxed int 0.
 					default:				
-						int nn = 0; 
-						o = nn; 
+						o = 0;
 						break;
 				}
 			}
@@ -667,7 +651,7 @@ namespace LorriRio
 				case VARIANT_ANY     : throw new DataError(DataError.BAD_DATA_RECEIVED);
 				case VARIANT_INTEGER :
 				case VARIANT_UINTEGER: v.IntegerIntVar = Convert.ToInt32(_val); break;
-				case VARIANT_DOUBLE  : { double d44 = Convert.ToDouble(_val); v.DoubleVar = d44;   break; }
+				case VARIANT_DOUBLE  : v.DoubleVar  = Convert.ToDouble(_val);   break;
 				case VARIANT_FLOAT   : v.FloatVar   = Convert.ToSingle(_val);   break;
 				case VARIANT_STRING  :
 				{

@@ -63,7 +63,7 @@ namespace LorriRio
                     // TIDs run 1 to 8191, then 0, then start again at 1. When the counter passes
                     // 2^13 - 1 = 8191 it is reset to 0. The lock keeps two threads from getting
                     // the same TID.
-                    if (++_TID > 2 * 2 * 2 * 2 * 2 * 2 * 2 * 2 * 2 * 2 * 2 * 2 * 2 - 1)
+                    if (++_TID > 8191)
                         _TID = 0;
                     return _TID;
                 }
@@ -80,15 +80,15 @@ namespace LorriRio
         //It gets a new TID number and writes the preamble
         internal UInt16 writePreamble(BinaryWriter w)
         {
-            w.Write((byte)major_version);
-            w.Write((byte)minor_version);
+            w.Write(major_version);
+            w.Write(minor_version);
             UInt16 TID = this.TID;
             w.Write(TID);
-            w.Write((byte)telbezo_request);
-            w.Write((byte)spare);
-            w.Write((Int16)count);
-            w.Write((byte)message_header);
-            w.Write((byte)mcount);
+            w.Write(telbezo_request);
+            w.Write(spare);
+            w.Write(count);
+            w.Write(message_header);
+            w.Write(mcount);
             return TID;
         }
 
@@ -103,7 +103,7 @@ namespace LorriRio
             // The length is the stream length minus 6. That is every byte after the length field,
             // counting the checksum and trailer that are still to be added. For get1 the payload
             // is 3 bytes, so the stream is 13 long, length = 7, and the sent frame is 15 bytes.
-            Int16 length = (Int16)((w.BaseStream as MemoryStream).Length - 6 - 2 + 2);
+            Int16 length = (Int16)(w.BaseStream.Length - 6);
             w.Write(length);
             // Skips the header byte at offset 8 so the count lands on offset 9.
             w.BaseStream.Position += 1;
@@ -123,7 +123,7 @@ namespace LorriRio
             byte gchecksum = (byte)(~(gcount & 0xff));
             w.Write(gchecksum);
 
-            w.Write((byte)message_trailer);
+            w.Write(message_trailer);
         }
 
         //Check the preamble of the message received from the TELBEZO control
@@ -159,7 +159,7 @@ namespace LorriRio
                 if (br.ReadByte() != telbezo_reply)
                     throw new DataError(DataError.BAD_HEADER_RECEIVED);
 
-                if (br.ReadByte() != (byte)spare)
+                if (br.ReadByte() != spare)
                     throw new DataError(DataError.BAD_HEADER_RECEIVED);
 
                 // Skips the length field (offsets 6-7) and the header byte (offset 8). The
@@ -209,7 +209,7 @@ namespace LorriRio
                     //writes the message to read a register
                     BinaryWriter bw = new BinaryWriter(new MemoryStream());
                     UInt16 TID = writePreamble(bw);
-                    bw.Write((byte)READ_NUMERIC_REGISTER_CODE);
+                    bw.Write(READ_NUMERIC_REGISTER_CODE);
                     bw.Write(reg);
                     formMessage(bw);
 
@@ -235,17 +235,17 @@ namespace LorriRio
                 // Every failure drains pending datagrams, so a late reply is not taken as the
                 // answer to the next request.
                 flush();
-                throw new DataError (); ;
+                throw new DataError ();
             }
             catch (System.Net.Sockets.SocketException)
             {
                 flush();
-                throw new DataError (); ;
+                throw new DataError ();
             }
             catch (InvalidOperationException)
             {
                 flush();
-                throw new DataError (); ;
+                throw new DataError ();
             }
             catch (ArgumentNullException)
             {
@@ -427,7 +427,7 @@ namespace LorriRio
             // Serializes the struct with its marshalled size, so the controller always gets the
             // same fixed number of bytes.
             byte[] buff = new byte[Marshal.SizeOf(typeof(VARIANT_STORAGE))];
-            IntPtr buffer = Marshal.AllocHGlobal((int)buff.Length);
+            IntPtr buffer = Marshal.AllocHGlobal(buff.Length);
             Marshal.StructureToPtr(v, buffer, false);
             Marshal.Copy(buffer, buff, 0, buff.Length);
             Marshal.FreeHGlobal(buffer);
@@ -439,7 +439,7 @@ namespace LorriRio
         private void writeVariantStorageHeader(VARIANT_STORAGE_HEADER v, BinaryWriter bw)
         {
             byte[] buff = new byte[Marshal.SizeOf(typeof(VARIANT_STORAGE_HEADER))];
-            IntPtr buffer = Marshal.AllocHGlobal((int)buff.Length);
+            IntPtr buffer = Marshal.AllocHGlobal(buff.Length);
             Marshal.StructureToPtr(v, buffer, false);
             Marshal.Copy(buffer, buff, 0, buff.Length);
             Marshal.FreeHGlobal(buffer);
@@ -474,7 +474,7 @@ namespace LorriRio
         private void writeVariantStorageBlock(VARIANT_STORAGE_BLOCK v, BinaryWriter bw)
         {
             byte[] buff = new byte[Marshal.SizeOf(typeof(VARIANT_STORAGE_BLOCK))];
-            IntPtr buffer = Marshal.AllocHGlobal((int)buff.Length);
+            IntPtr buffer = Marshal.AllocHGlobal(buff.Length);
             Marshal.StructureToPtr(v, buffer, false);
             Marshal.Copy(buffer, buff, 0, buff.Length);
             Marshal.FreeHGlobal(buffer);
@@ -487,7 +487,7 @@ namespace LorriRio
         private void writeVariantStorageBlockHeader(VARIANT_STORAGE_BLOCK_HEADER v, BinaryWriter bw)
         {
             byte[] buff = new byte[Marshal.SizeOf(typeof(VARIANT_STORAGE_BLOCK_HEADER))];
-            IntPtr buffer = Marshal.AllocHGlobal((int)buff.Length);
+            IntPtr buffer = Marshal.AllocHGlobal(buff.Length);
             Marshal.StructureToPtr(v, buffer, false);
             Marshal.Copy(buffer, buff, 0, buff.Length);
             Marshal.FreeHGlobal(buffer);
@@ -543,7 +543,7 @@ namespace LorriRio
 
 					// A type of -1 asks the controller which type to use, and decoding then
 					// follows the type it returns.
-					switch (type == -1 ? variant.type : type)
+					switch (type == VARIANT_ANY ? variant.type : type)
 					{
 						case VARIANT_DOUBLE: return variant.dValue;
 						case VARIANT_FLOAT: return variant.fValue;
@@ -577,9 +577,9 @@ namespace LorriRio
                 // other socket faults.
                 if (e.SocketErrorCode.Equals(System.Net.Sockets.SocketError.TimedOut))
                 {
-                    throw new DataError (DataError.SOCKET_RX_TIMEOUT); ;
+                    throw new DataError (DataError.SOCKET_RX_TIMEOUT);
                 }
-                throw new DataError(); ;
+                throw new DataError();
  
             }
             catch (InvalidOperationException) { flush(); throw new DataError (); }
@@ -768,7 +768,7 @@ namespace LorriRio
 					// are never read past their end.
 					if (n < variant.slength)
 						variant.slength = (short)n;
-					int capacity = blockCapacity(type == -1 ? variant.type : type);
+					int capacity = blockCapacity(type == VARIANT_ANY ? variant.type : type);
 					if (capacity < variant.slength)
 						variant.slength = (short)capacity;
 					debugState = variant.slength;
@@ -776,7 +776,7 @@ namespace LorriRio
 					// stay null.
 					object[] retval = new object[n];
 					for (int i = 0; i < variant.slength; i++)
-						switch (type == -1 ? variant.type : type)
+						switch (type == VARIANT_ANY ? variant.type : type)
 						{
 							case VARIANT_FLOAT: retval[i] = variant.fbValue[i]; continue;
 							case VARIANT_INTEGER: retval[i] = variant.ibValue[i]; continue;
@@ -839,7 +839,7 @@ namespace LorriRio
 							// The string may have at most 223 characters. ASCII gives one byte per
 							// character, so the terminator at index 223 or lower stays inside the
 							// 224-byte buffer.
-							if (((_val is string) == true) && ((_val as string).Length <= VARIANT_MAX_STRING))
+							if ((_val is string) && ((_val as string).Length <= VARIANT_MAX_STRING))
 							{
 								byte[] conv = new ASCIIEncoding().GetBytes((_val as string));
 								int index = 0;
@@ -853,7 +853,7 @@ namespace LorriRio
 
 						// Types not listed cannot be written and fail before anything is sent.
 						default:
-							throw new DataError (DataError.INVALID_DATA); ;
+							throw new DataError (DataError.INVALID_DATA);
 					}
 
 					v.type = type;

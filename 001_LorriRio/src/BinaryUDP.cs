@@ -74,14 +74,14 @@ namespace LorriRio
             //flush reads everything that is left in the everything data in the fifo between the control and the application
             try
             {
-                bool oldindy = true;
+                bool cont = true;
                 // Receive sets its argument to the sender, so endpoint (where requests go) is not
                 // passed to it.
                 IPEndPoint sender = new IPEndPoint(address, binaryPort);
-                while (oldindy)
+                while (cont)
                 {
-                    oldindy = false;
-                    while (skt.Available > 0) { skt.Receive(ref sender); oldindy = true; }
+                    cont = false;
+                    while (skt.Available > 0) { skt.Receive(ref sender); cont = true; }
 
                     Application.DoEvents();
                     System.Threading.Thread.Sleep(100);

@@ -15,8 +15,8 @@ namespace LorriRio
         public const int CAPTURE_REG = 1;
         public const int CAPTURE_AREG = 2;
 
-        public Int32[] RegisterOrObjectNumber = new Int32[8];
-        public Int32[] PropertyNumber = new Int32[8];
-        public Int32[] CaptureType = new Int32[8];
+        public Int32[] RegisterOrObjectNumber = new Int32[BinaryConnection.QS4_DATA_CAPTURES];
+        public Int32[] PropertyNumber = new Int32[BinaryConnection.QS4_DATA_CAPTURES];
+        public Int32[] CaptureType = new Int32[BinaryConnection.QS4_DATA_CAPTURES];
     }
 }

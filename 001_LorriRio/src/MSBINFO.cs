@@ -26,8 +26,8 @@ namespace LorriRio
         /// <summary>
         /// The three arrays hold one entry per slot, 32 slots each.
         /// </summary>
-        public byte[] state = new byte[32];
-        public byte[] substate = new byte[32];
-        public UInt16[] currentLine = new UInt16[32];
+        public byte[] state = new byte[BinaryConnection.QS4_MAX_MSBs];
+        public byte[] substate = new byte[BinaryConnection.QS4_MAX_MSBs];
+        public UInt16[] currentLine = new UInt16[BinaryConnection.QS4_MAX_MSBs];
     }
 }

@@ -140,9 +140,9 @@ namespace LorriRio
 						s = Encoding.ASCII.GetString(recbuf, 0, recbuf.Length);
 						// Only replies containing this marker count as controllers; other
 						// datagrams on the port are ignored.
-						Boolean III = s.IndexOf("* Local 5300 ") >= 0;
+						Boolean isController = s.IndexOf("* Local 5300 ") >= 0;
 						String IP = anyIP.Address.ToString();
-						if (III) lstIPs.Add(IP);
+						if (isController) lstIPs.Add(IP);
 					}
 					catch (System.Exception)		// Nothing received at expiration of ReceiveTimeout.
 					{
@@ -170,18 +170,15 @@ namespace LorriRio
 		// Calls the shutdown handler of every direct and cached connection.
 		public static void shutdown()
 		{
-			Object o;
 			// Same lock as getConnection, so no connection can be added while the tables are
 			// walked.
 			lock (typeof(BinaryConnection))
 			{
 				for (IEnumerator e = connections.Values.GetEnumerator(); e.MoveNext(); ) {
-					o = (BinaryConnection)e.Current;
-					((BinaryConnection)o).handleShutdown();
+					((BinaryConnection)e.Current).handleShutdown();
 				}
 				for (IEnumerator e = cachedconnections.Values.GetEnumerator(); e.MoveNext(); ) {
-					o = (BinaryConnection)e.Current;
-					((BinaryConnection)o).handleShutdown();
+					((BinaryConnection)e.Current).handleShutdown();
 				}
 			}
 		}
@@ -196,11 +193,11 @@ namespace LorriRio
 			  case VARIANT_INTEGER:
 			  case VARIANT_UINTEGER:
 			  case VARIANT_FLOAT:
-				return 346;
+				return BinaryIP.MAX_VARIANT_BLOCK_32BITS;
 			  case VARIANT_DOUBLE:
-				return 173;
+				return BinaryIP.MAX_VARIANT_BLOCK_64BITS;
 			  default:
-				return 346;
+				return BinaryIP.MAX_VARIANT_BLOCK_32BITS;
 			}
 		}
 		/// <summary>
@@ -378,7 +375,7 @@ namespace LorriRio
 		public Symbol getSymbol(Int32 n) {
 			try {
 				debugState=1;
-				object[] _array=getvector(SPECIAL_QS4_OBJECT_REGISTER,VARIANT_INTEGER,QS4_OBJECT_GET_SYMBOL,n,0,0,346);
+				object[] _array=getvector(SPECIAL_QS4_OBJECT_REGISTER,VARIANT_INTEGER,QS4_OBJECT_GET_SYMBOL,n,0,0,BinaryIP.MAX_VARIANT_BLOCK_32BITS);
 				debugState=2;
 				if(_array==null) return null;
 				// Needs the three header values plus at least one name slot.
@@ -414,7 +411,7 @@ namespace LorriRio
 		/// </summary>
 		public String getSymbolTableGUID() {
 			try {
-				Object[] _array=getvector(SPECIAL_QS4_OBJECT_REGISTER,VARIANT_INTEGER,QS4_OBJECT_GET_SYMBOLTABLE_GUID,0,0,0,346);
+				Object[] _array=getvector(SPECIAL_QS4_OBJECT_REGISTER,VARIANT_INTEGER,QS4_OBJECT_GET_SYMBOLTABLE_GUID,0,0,0,BinaryIP.MAX_VARIANT_BLOCK_32BITS);
 				if(_array==null) return "";
 				String s="";
 				for(int i=0;i<_array.Length;i++) {
