@@ -1153,7 +1153,7 @@ public class MainForm : System.Windows.Forms.Form
 		//this is an abandoned function - there should be no ocurrances of 'read'. The value of the
 		//tag can't even be got....
 		for(int i=0;i<eventArgs.Count;i++)
-			eventArgs.Errors[i] = 0; //OPCDAErrorsEnum.ERROR_OK;
+			eventArgs.Errors[i] = OPCDAErrorsEnum.ERROR_OK;
 
 		// Every read is answered with success, and no value is set here.
 		eventArgs.Result = 0; //OPCDAErrorsEnum.ERROR_OK;
@@ -1191,7 +1191,7 @@ public class MainForm : System.Windows.Forms.Form
 						actual = f;
 						writeDebug("OnWrite INFO: writing value " + f + " for tag " + tag.Name);
 					}
-					catch(Exception ie)
+					catch(Exception)
 					{
 						if (val == null)
 							writeDebug("OnWrite ERROR: NULL value for tag " + tag.Name);
@@ -1207,7 +1207,7 @@ public class MainForm : System.Windows.Forms.Form
 						actual = d;
 						writeDebug("OnWrite INFO: writing value " + d + " for tag " + tag.Name);
 					}
-					catch(Exception ie)
+					catch(Exception)
 					{
 						if (val == null)
 							writeDebug("OnWrite ERROR: NULL value for tag " + tag.Name);
@@ -1223,7 +1223,7 @@ public class MainForm : System.Windows.Forms.Form
 						actual = s;
 						writeDebug("OnWrite INFO: writing value " + s + " for tag " + tag.Name);
 					}
-					catch(InvalidCastException ie)
+					catch(InvalidCastException)
 					{
 						if (val == null)
 							writeDebug("OnWrite ERROR: NULL value for tag " + tag.Name);
@@ -1240,7 +1240,7 @@ public class MainForm : System.Windows.Forms.Form
 						actual = f;
 						writeDebug("OnWrite INFO: writing value " + f + " for tag " + tag.Name);
 					}
-					catch(Exception ie)
+					catch(Exception)
 					{
 						if (val == null)
 							writeDebug("OnWrite ERROR: NULL value for tag " + tag.Name);
@@ -1254,7 +1254,7 @@ public class MainForm : System.Windows.Forms.Form
 
 			bool result = tn.writeValue(actual);
 			//if there was a problem, set error to Unknown error
-			eventArgs.Errors[i] = result == false ? unchecked((NDI.SLIKDA.Interop.OPCDAErrorsEnum)(-2147467259)) : (NDI.SLIKDA.Interop.OPCDAErrorsEnum)0; //Unknown error : OPCDAErrorsEnum.ERROR_OK;
+			eventArgs.Errors[i] = result == false ? unchecked((NDI.SLIKDA.Interop.OPCDAErrorsEnum)(-2147467259)) : OPCDAErrorsEnum.ERROR_OK; //Unknown error : success
 
 		}
 		// The call as a whole always reports success; failures are per tag in Errors.
@@ -1408,8 +1408,8 @@ public class MainForm : System.Windows.Forms.Form
 				pgrid.SelectedObject= root.ptbl;
 
 			}
-			catch (System.Threading.ThreadAbortException ex) { }
-			catch (System.Threading.ThreadInterruptedException ex2) { }	//fall through
+			catch (System.Threading.ThreadAbortException) { }
+			catch (System.Threading.ThreadInterruptedException) { }	//fall through
 			finally{i.End();}
 		}
 	}
@@ -1569,8 +1569,8 @@ public class MainForm : System.Windows.Forms.Form
 				i.StepTo(3);
 
 			}
-			catch (System.Threading.ThreadAbortException ex) { }
-			catch (System.Threading.ThreadInterruptedException ex2) { }	//fall through
+			catch (System.Threading.ThreadAbortException) { }
+			catch (System.Threading.ThreadInterruptedException) { }	//fall through
 			finally{i.End();}
 		}
 	}
@@ -1638,8 +1638,8 @@ public class MainForm : System.Windows.Forms.Form
 				i.StepTo(3);
 
 			}
-			catch (System.Threading.ThreadAbortException ex) { }
-			catch (System.Threading.ThreadInterruptedException ex2) { }	//fall through
+			catch (System.Threading.ThreadAbortException) { }
+			catch (System.Threading.ThreadInterruptedException) { }	//fall through
 			finally{i.End();}
 		}
 	}
@@ -1706,8 +1706,8 @@ public class MainForm : System.Windows.Forms.Form
 				i.StepTo(1);
 
 			}
-			catch (System.Threading.ThreadAbortException ex) { }
-			catch (System.Threading.ThreadInterruptedException ex2) { }	//fall through
+			catch (System.Threading.ThreadAbortException) { }
+			catch (System.Threading.ThreadInterruptedException) { }	//fall through
 			finally{i.End();}
 		}
 	}
@@ -1878,7 +1878,7 @@ public class MainForm : System.Windows.Forms.Form
 				}
 
 				//now add new ones
-				java.util.ArrayList files = (java.util.ArrayList)(object)r1.readAll();
+				java.util.ArrayList files = r1.readAll();
 				for (int j = 0; (j < files.size()); j++)
 				{
 					String[] data = (String[]) files.get(j);

@@ -64,11 +64,9 @@ public partial class OPCControllerNode : PropertyTreeNode, java.lang.Runnable, I
     ///////////////////////////////////////////////////////////
     public virtual void init()
     {
-          OPCControllerNode ocn = this;
-
           // set the node image to message box image
-          ocn.ImageIndex = 1;
-          ocn.SelectedImageIndex = 1;
+          ImageIndex = 1;
+          SelectedImageIndex = 1;
 
           // register for get and set events
           ptbl.GetValue += new PropertySpecEventHandler(this.getValue);
@@ -82,12 +80,7 @@ public partial class OPCControllerNode : PropertyTreeNode, java.lang.Runnable, I
 
           // spawn a thread to talk to the controller
           t = new java.lang.Thread(this);
-          OPCRootNode ornt;
-          if (ocn.Parent == null)
-              ;
-          else
-              ornt = (OPCRootNode)ocn.Parent;
-          ourName = ocn.Text;
+          ourName = Text;
           t.setName(ourName + " " + this.GetHashCode());
           t.start();
 
@@ -101,7 +94,6 @@ public partial class OPCControllerNode : PropertyTreeNode, java.lang.Runnable, I
     ///////////////////////////////////////////////////////////
     private OPCControllerNode(SerializationInfo info, StreamingContext context)
     {
-        OPCControllerNode ocn = this;
         description = "";
 				host = "";
 				update = new java.lang.Integer(100);
@@ -118,8 +110,8 @@ public partial class OPCControllerNode : PropertyTreeNode, java.lang.Runnable, I
         int tags_count = info.GetInt32("tags_count");
         for (int i = 0; i < tags_count; i++)
         {
-            OPCTagNode otn = (OPCTagNode)info.GetValue("tags_" + i, new object().GetType());
-            ocn.Nodes.Add(otn);
+            OPCTagNode otn = (OPCTagNode)info.GetValue("tags_" + i, typeof(object));
+            Nodes.Add(otn);
         }
     }
 
@@ -130,15 +122,14 @@ public partial class OPCControllerNode : PropertyTreeNode, java.lang.Runnable, I
     ///////////////////////////////////////////////////////////
     public virtual void GetObjectData(SerializationInfo info, StreamingContext context)
     {
-        OPCControllerNode ocn = this;
-        info.AddValue("name", ocn.Text);
+        info.AddValue("name", Text);
         info.AddValue("description", description);
         info.AddValue("host", host);
         info.AddValue("update", update.intValue());
-        int tags_count = ocn.GetNodeCount(false);
+        int tags_count = GetNodeCount(false);
         info.AddValue("tags_count", tags_count);
         for (int i = 0; i < tags_count; i++)
-            info.AddValue("tags_" + i, (OPCTagNode)ocn.Nodes[i]);
+            info.AddValue("tags_" + i, (OPCTagNode)Nodes[i]);
     }
 
 		
@@ -161,11 +152,10 @@ public partial class OPCControllerNode : PropertyTreeNode, java.lang.Runnable, I
     ///////////////////////////////////////////////////////////
     public virtual void getValue(Object sender, PropertySpecEventArgs e)
     {
-        OPCControllerNode ocn = this;
         if (e.Property.Name.Equals("Description", StringComparison.OrdinalIgnoreCase))
             e.Value = description;
         else if (e.Property.Name.Equals("Name", StringComparison.OrdinalIgnoreCase))
-            e.Value = ocn.Text;
+            e.Value = Text;
         else if (e.Property.Name.Equals("UpdateRate", StringComparison.OrdinalIgnoreCase))
             e.Value = update;
         else if (e.Property.Name.Equals("Host", StringComparison.OrdinalIgnoreCase))
@@ -202,17 +192,14 @@ public partial class OPCControllerNode : PropertyTreeNode, java.lang.Runnable, I
     ///////////////////////////////////////////////////////////
     public virtual void set_Text(string s)
     {
-        OPCControllerNode ocn = this;
-        if (ocn.Parent == null)
-            ;
-        else
+        if (Parent != null)
         {
-            OPCRootNode ornt = (OPCRootNode)ocn.Parent;
+            OPCRootNode ornt = (OPCRootNode)Parent;
             if (!ornt.checkLegalSiblingName(s))
                 return; // illegal name, change not allowed, leave it unchanged
         }
         base.Text = s;
-        TreeNodeCollection tnc_tags = ocn.Nodes;
+        TreeNodeCollection tnc_tags = Nodes;
         for (int i_tag = 0; i_tag < tnc_tags.Count; i_tag++)
         {
             OPCTagNode otnd = (OPCTagNode)tnc_tags[i_tag];
@@ -222,7 +209,6 @@ public partial class OPCControllerNode : PropertyTreeNode, java.lang.Runnable, I
 
     public virtual bool checkLegalSiblingName(string label)
     {
-        OPCControllerNode ocn = this;
         // ensure a non-zero length string that includes at least one non-space character
         if (label.Trim().Length == 0)
         {
@@ -232,7 +218,7 @@ public partial class OPCControllerNode : PropertyTreeNode, java.lang.Runnable, I
 
         // now make sure we don't have a duplicate name
 
-        TreeNodeCollection tnc_tags = ocn.Nodes;
+        TreeNodeCollection tnc_tags = Nodes;
         for (int i_node = 0; i_node < tnc_tags.Count; i_node++)
         {
             TreeNode node = tnc_tags[i_node];
@@ -265,7 +251,7 @@ public partial class OPCControllerNode : PropertyTreeNode, java.lang.Runnable, I
             try {
                 java.lang.Thread.sleep(100);
             }
-            catch (java.lang.InterruptedException ie) {;}
+            catch (java.lang.InterruptedException) {}
         }
     }
 
@@ -287,12 +273,11 @@ public partial class OPCControllerNode : PropertyTreeNode, java.lang.Runnable, I
 	// remove the controller from the tree.
 	///////////////////////////////////////////////////////////
 	public virtual void delete() {
-        OPCControllerNode ocn = this;
         if (running)
             shutdown();
-        TreeNodeCollection tnc_tags = ocn.Nodes;
-        for (int i = 0; i < tnc_tags.Count; i -= +1, i++)
-        { OPCTagNode otnd = (OPCTagNode)tnc_tags[i]; otnd.delete(); }
+        TreeNodeCollection tnc_tags = Nodes;
+        while (tnc_tags.Count > 0)
+        { OPCTagNode otnd = (OPCTagNode)tnc_tags[0]; otnd.delete(); }
         OPCRootNode.removeNode(this);
     }
 

@@ -30,14 +30,13 @@ public class OPCRootNode : PropertyTreeNode, ISerializable, IDeserializationCall
         ///////////////////////////////////////////////////////////
         private OPCRootNode(SerializationInfo info, StreamingContext context) : base("Controllers")
         {
-            OPCRootNode ornt = this;
             description = "";
             description = info.GetString("description");
             int controllers_count = info.GetInt32("controllers_count");
             for (int i = 0; i < controllers_count; i++)
             {
-                OPCControllerNode ocn = (OPCControllerNode)info.GetValue("controllers_" + i, new object().GetType());
-                ornt.Nodes.Add(ocn);
+                OPCControllerNode ocn = (OPCControllerNode)info.GetValue("controllers_" + i, typeof(object));
+                Nodes.Add(ocn);
             }
         }
 
@@ -48,12 +47,11 @@ public class OPCRootNode : PropertyTreeNode, ISerializable, IDeserializationCall
         ///////////////////////////////////////////////////////////
         public virtual void GetObjectData(SerializationInfo info, StreamingContext context)
         {
-            OPCRootNode ornt = this;
             info.AddValue("description", description);
-            int controllers_count = ornt.GetNodeCount(false);
+            int controllers_count = GetNodeCount(false);
             info.AddValue("controllers_count", controllers_count);
             for (int i = 0; i < controllers_count; i++)
-                info.AddValue("controllers_" + i, (OPCControllerNode)ornt.Nodes[i]);
+                info.AddValue("controllers_" + i, (OPCControllerNode)Nodes[i]);
         }
 
 
@@ -72,11 +70,9 @@ public class OPCRootNode : PropertyTreeNode, ISerializable, IDeserializationCall
         ///////////////////////////////////////////////////////////
         public virtual void init()
         {
-            OPCRootNode ornt = this;
-
             // set the node image to the default for root node
-            ornt.ImageIndex = 0;
-            ornt.SelectedImageIndex = 0;
+            ImageIndex = 0;
+            SelectedImageIndex = 0;
 
             // register for get and set events
             ptbl.GetValue += new PropertySpecEventHandler(this.getValue);
@@ -123,7 +119,6 @@ public class OPCRootNode : PropertyTreeNode, ISerializable, IDeserializationCall
         ///////////////////////////////////////////////////////////
         public virtual bool checkLegalSiblingName(string label)
         {
-            OPCRootNode ornt = this;
             // ensure a non-zero length string that includes at least one non-space character
             if (label.Trim().Length == 0)
             {
@@ -133,7 +128,7 @@ public class OPCRootNode : PropertyTreeNode, ISerializable, IDeserializationCall
 
             // now make sure we don't have a duplicate name
 
-            TreeNodeCollection tnc = ornt.Nodes;
+            TreeNodeCollection tnc = Nodes;
             for (int i = 0; i < tnc.Count; i++)
             {
                 TreeNode node = tnc[i];
@@ -153,23 +148,21 @@ public class OPCRootNode : PropertyTreeNode, ISerializable, IDeserializationCall
         ///////////////////////////////////////////////////////////
         public virtual void delete()
         {
-            OPCRootNode ornt = this;
-
             // "kill" everything, but give everything "clear-running" signal
             // first, then get everything down. We block on shutdown waiting
             // for first controller to finish, and we have to let *all* controller
             // threads know they should be going away in the meantime.
 
-            TreeNodeCollection tnc_ctlrs = ornt.Nodes;
+            TreeNodeCollection tnc_ctlrs = Nodes;
             for (int i = 0; i < tnc_ctlrs.Count; i++)
             {
                 OPCControllerNode octnd = (OPCControllerNode)tnc_ctlrs[i];
                 octnd.clear_shouldRun();
             }
 
-            for (int i = 0; i < tnc_ctlrs.Count; i -= +1, i++)
+            while (tnc_ctlrs.Count > 0)
             {
-                OPCControllerNode octnd = (OPCControllerNode)tnc_ctlrs[i];
+                OPCControllerNode octnd = (OPCControllerNode)tnc_ctlrs[0];
                 octnd.delete();
             }
             description = "";
@@ -212,14 +205,14 @@ public class OPCRootNode : PropertyTreeNode, ISerializable, IDeserializationCall
             try {
 							formatter.Serialize(stream, this);
 						}
-						catch (SerializationException sere) {
+						catch (SerializationException) {
 						    retComplete = false;
 						}
 						finally {
             stream.Close();
 						}
 				}
-				catch (Exception e) {
+				catch (Exception) {
 				    retComplete = false;
 				}
 
@@ -246,7 +239,7 @@ public class OPCRootNode : PropertyTreeNode, ISerializable, IDeserializationCall
             }
             retRootNode = (OPCRootNode)formattedObj;
         }
-        catch (Exception e) {
+        catch (Exception) {
             return null;
         }
         return retRootNode;

@@ -157,18 +157,18 @@ public partial class OPCTagNode : PropertyTreeNode, ISerializable, IDeserializat
 		this.description=info.GetString("description");
 		this.type=(TagEnum) info.GetInt32("type");
 
-		try { this.data=(TagDataEnum) info.GetInt32("data"); } catch (Exception e) { this.data=TagDataEnum.integer; }
-		try { this.variant_col=new java.lang.Integer(info.GetInt32("col")); } catch (Exception e) { this.variant_col=new java.lang.Integer(0); }
-		try { this.variant_row=new java.lang.Integer(info.GetInt32("row")); } catch (Exception e) { this.variant_row=new java.lang.Integer(0); }
+		try { this.data=(TagDataEnum) info.GetInt32("data"); } catch (Exception) { this.data=TagDataEnum.integer; }
+		try { this.variant_col=new java.lang.Integer(info.GetInt32("col")); } catch (Exception) { this.variant_col=new java.lang.Integer(0); }
+		try { this.variant_row=new java.lang.Integer(info.GetInt32("row")); } catch (Exception) { this.variant_row=new java.lang.Integer(0); }
 		try { this.scaling=(TagScalingEnum) info.GetInt32("scaling");
 			// A stored scaling number outside the two known enum values is reset to Disabled.
 			if (this.scaling.Equals(TagScalingEnum.Disabled) || this.scaling.Equals(TagScalingEnum.Enabled))
 				{}
 			else
 				this.scaling=TagScalingEnum.Disabled;
-			} catch (Exception e) { this.scaling=TagScalingEnum.Disabled; }
-		try { this.scale=new java.lang.Double(info.GetDouble("scale")); } catch (Exception e) { this.scale=new java.lang.Double(1); }
-		try { this.offset=new java.lang.Double(info.GetDouble("offset")); } catch (Exception e) { this.offset=new java.lang.Double(0); }
+			} catch (Exception) { this.scaling=TagScalingEnum.Disabled; }
+		try { this.scale=new java.lang.Double(info.GetDouble("scale")); } catch (Exception) { this.scale=new java.lang.Double(1); }
+		try { this.offset=new java.lang.Double(info.GetDouble("offset")); } catch (Exception) { this.offset=new java.lang.Double(0); }
 
 		this.index=new java.lang.Integer(info.GetInt32("index"));
 		}
@@ -446,16 +446,16 @@ public partial class OPCTagNode : PropertyTreeNode, ISerializable, IDeserializat
 		switch (this.data)
 			{
 			case TagDataEnum.single :
-				return 8;
+				return BinaryConnection.VARIANT_FLOAT;
 
 			case TagDataEnum.real :
-				return 16;
+				return BinaryConnection.VARIANT_DOUBLE;
 
 			case TagDataEnum.Text :
-				return 4;
+				return BinaryConnection.VARIANT_STRING;
 
 			default :
-				return 1;
+				return BinaryConnection.VARIANT_INTEGER;
 
 			}
 		}
@@ -508,26 +508,26 @@ public partial class OPCTagNode : PropertyTreeNode, ISerializable, IDeserializat
 			if (controllerHost.Length==0) return false;
 			BinaryConnection bc=BinaryConnection.getConnection(controllerHost);
 			if (bc==null) return false;
-			switch ((int) this.type)
+			switch (this.type)
 				{
-				case (int) Util.TagEnum.Analog :
+				case Util.TagEnum.Analog :
 					switch (this.data)
 						{
 						case TagDataEnum.single :
-							float f=(float) System.Convert.ToSingle(newValue);
+							float f=System.Convert.ToSingle(newValue);
 							// scaledValueWrite is applied before the value is sent.
 							f=scaledValueWrite(f);
-							newValue=f as object;
-							bc.put1v(index.intValue(),8,variant_row.intValue(),variant_col.intValue(),newValue);
+							newValue=f;
+							bc.put1v(index.intValue(),BinaryConnection.VARIANT_FLOAT,variant_row.intValue(),variant_col.intValue(),newValue);
 							break;
 						case TagDataEnum.real :
 							double d=System.Convert.ToDouble(newValue);
 							d=scaledValueWrite(d);
-							newValue=d as object;
-							bc.put1v(index.intValue(),16,variant_row.intValue(),variant_col.intValue(),newValue);
+							newValue=d;
+							bc.put1v(index.intValue(),BinaryConnection.VARIANT_DOUBLE,variant_row.intValue(),variant_col.intValue(),newValue);
 							break;
 						case TagDataEnum.Text :
-							bc.put1v(index.intValue(),4,variant_row.intValue(),variant_col.intValue(),newValue.ToString());
+							bc.put1v(index.intValue(),BinaryConnection.VARIANT_STRING,variant_row.intValue(),variant_col.intValue(),newValue.ToString());
 							break;
 						default :
 							int i=System.Convert.ToInt32(newValue);
@@ -538,28 +538,28 @@ public partial class OPCTagNode : PropertyTreeNode, ISerializable, IDeserializat
 							if (variant_row.intValue()==0 && variant_col.intValue()==0)
 								bc.put1(index.intValue(),(int) newValue);
 							else
-								bc.put1v(index.intValue(),1,variant_row.intValue(),variant_col.intValue(),(int) newValue);
+								bc.put1v(index.intValue(),BinaryConnection.VARIANT_INTEGER,variant_row.intValue(),variant_col.intValue(),(int) newValue);
 							break;
 						}
 					break;
 				// Analog inputs and flags are accepted but nothing is written to them.
-				case (int) Util.TagEnum.Analog_Input :
+				case Util.TagEnum.Analog_Input :
 					break;
-				case (int) Util.TagEnum.Discrete :
+				case Util.TagEnum.Discrete :
 					// Discrete outputs go to register index+1000 and are reduced to 0 or 1. The value
 					// is converted, as the other types' are, so a boolean or floating value is taken too.
 					this.putRegister(bc,index.intValue()+1000,(System.Convert.ToInt32(newValue)==0)?0:1);
 					break;
-				case (int) Util.TagEnum.Flag :
+				case Util.TagEnum.Flag :
 					break;
-				case (int) Util.TagEnum.Analog_Output :
+				case Util.TagEnum.Analog_Output :
 					int i2=System.Convert.ToInt32(newValue);
 					i2=scaledValueWrite(i2);
 					newValue=i2;
 					// Analog outputs go to register index+8000.
 					this.putRegister(bc,index.intValue()+8000,(int) newValue);
 					break;
-				case (int) Util.TagEnum.Discrete_Output :
+				case Util.TagEnum.Discrete_Output :
 					// This type goes to register index+13200, as 0 or 1.
 					this.putRegister(bc,index.intValue()+13200,(System.Convert.ToInt32(newValue)==0)?0:1);
 					break;
@@ -571,7 +571,7 @@ public partial class OPCTagNode : PropertyTreeNode, ISerializable, IDeserializat
 			updateValue(bc);
 			updateOPCValue(192);
 			}
-		catch (DataError dae)
+		catch (DataError)
 			{
 			return false;
 			}
