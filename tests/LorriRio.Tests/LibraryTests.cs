@@ -9,9 +9,9 @@ using NUnit.Framework;
 
 namespace LorriRio.Tests
 {
-    /// <summary>The library's jobs against the controller at IPTest.host (the stand-in started by test.sh).</summary>
+    /// <summary>The library's calls against the controller at IPTest.host (the stand-in started by test.sh).</summary>
     [TestFixture]
-    public class LibraryJobTests
+    public class LibraryTests
     {
         static readonly string host = IPTest.host;
 

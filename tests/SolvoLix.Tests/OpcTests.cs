@@ -15,7 +15,7 @@ namespace SolvoLix.Tests
     /// controller threads' polling, OPC writes, and OPC reads through the SLIK-DA stand-in's client port.
     /// </summary>
     [TestFixture]
-    public class OpcJobTests
+    public class OpcTests
     {
         OPCRootNode root;
         static readonly BinaryConnection controller = BinaryConnection.getConnection("127.0.0.1");
@@ -57,14 +57,14 @@ namespace SolvoLix.Tests
         public void ControllerThreadsPublishTheRegistersOfEveryTagType()
         {
             OPCControllerNode udp = Controller("U", "127.0.0.1"), tcp = Controller("T", "cttcp=127.0.0.1");
-            OPCTagNode reg = ProjectJobTests.AddTag(udp, "150", TagEnum.Analog);
-            OPCTagNode cell = ProjectJobTests.AddTag(udp, "36115", TagEnum.Analog);
+            OPCTagNode reg = ProjectTests.AddTag(udp, "150", TagEnum.Analog);
+            OPCTagNode cell = ProjectTests.AddTag(udp, "36115", TagEnum.Analog);
             cell.data = TagDataEnum.single;
             cell.variant_row = cell.variant_col = new java.lang.Integer(1);
             OPCTagNode[] typed = {
-                ProjectJobTests.AddTag(udp, "din5", TagEnum.Discrete), ProjectJobTests.AddTag(udp, "dout6", TagEnum.Discrete_Output),
-                ProjectJobTests.AddTag(udp, "ain7", TagEnum.Analog_Input), ProjectJobTests.AddTag(udp, "aout8", TagEnum.Analog_Output),
-                ProjectJobTests.AddTag(tcp, "flag9", TagEnum.Flag) };
+                ProjectTests.AddTag(udp, "din5", TagEnum.Discrete), ProjectTests.AddTag(udp, "dout6", TagEnum.Discrete_Output),
+                ProjectTests.AddTag(udp, "ain7", TagEnum.Analog_Input), ProjectTests.AddTag(udp, "aout8", TagEnum.Analog_Output),
+                ProjectTests.AddTag(tcp, "flag9", TagEnum.Flag) };
             int[] registers = { 1005, 13206, 12007, 8008, 2009 };
             controller.put1(150, -3);
             for (int i = 0; i < registers.Length; i++)
@@ -80,7 +80,7 @@ namespace SolvoLix.Tests
         [Test]
         public void AnUnreachableControllerMarksTagsBadAndRefusesWrites()
         {
-            OPCTagNode tn = ProjectJobTests.AddTag(Controller("Gone", "127.0.0.2"), "5", TagEnum.Analog);
+            OPCTagNode tn = ProjectTests.AddTag(Controller("Gone", "127.0.0.2"), "5", TagEnum.Analog);
             tn.updateOPCValue(192);
             WaitFor(() => Published(tn).Quality == 20);
             Assert.IsFalse(tn.writeValue(7));
@@ -91,11 +91,11 @@ namespace SolvoLix.Tests
         {
             OPCControllerNode cn = Controller("W", "127.0.0.1");
             cn.clear_shouldRun();
-            OPCTagNode reg = ProjectJobTests.AddTag(cn, "170", TagEnum.Analog);
-            OPCTagNode text = ProjectJobTests.AddTag(cn, "36114", TagEnum.Analog);
+            OPCTagNode reg = ProjectTests.AddTag(cn, "170", TagEnum.Analog);
+            OPCTagNode text = ProjectTests.AddTag(cn, "36114", TagEnum.Analog);
             text.data = TagDataEnum.Text;
             text.variant_row = new java.lang.Integer(1);
-            OPCTagNode real = ProjectJobTests.AddTag(cn, "36116", TagEnum.Analog);
+            OPCTagNode real = ProjectTests.AddTag(cn, "36116", TagEnum.Analog);
             real.data = TagDataEnum.real;
             real.variant_col = new java.lang.Integer(1);
             Assert.IsTrue(reg.writeValue(-8) && text.writeValue("written") && real.writeValue(0.125));
@@ -103,17 +103,17 @@ namespace SolvoLix.Tests
                 controller.get1v(36114, BinaryConnection.VARIANT_STRING, 1, 0), controller.get1v(36116, BinaryConnection.VARIANT_DOUBLE, 0, 1) });
             Assert.AreEqual(new object[] { -8, "written", 0.125 }, new object[] { Published(reg).Value, Published(text).Value, Published(real).Value });
 
-            Assert.IsTrue(ProjectJobTests.AddTag(cn, "din11", TagEnum.Discrete).writeValue(5));
-            Assert.IsTrue(ProjectJobTests.AddTag(cn, "dout12", TagEnum.Discrete_Output).writeValue(0));
-            Assert.IsTrue(ProjectJobTests.AddTag(cn, "aout13", TagEnum.Analog_Output).writeValue(99));
+            Assert.IsTrue(ProjectTests.AddTag(cn, "din11", TagEnum.Discrete).writeValue(5));
+            Assert.IsTrue(ProjectTests.AddTag(cn, "dout12", TagEnum.Discrete_Output).writeValue(0));
+            Assert.IsTrue(ProjectTests.AddTag(cn, "aout13", TagEnum.Analog_Output).writeValue(99));
             controller.put1(12014, 3);
-            OPCTagNode ain = ProjectJobTests.AddTag(cn, "ain14", TagEnum.Analog_Input);
-            Assert.IsTrue(ain.writeValue(1234) && ProjectJobTests.AddTag(cn, "flag15", TagEnum.Flag).writeValue(1));
+            OPCTagNode ain = ProjectTests.AddTag(cn, "ain14", TagEnum.Analog_Input);
+            Assert.IsTrue(ain.writeValue(1234) && ProjectTests.AddTag(cn, "flag15", TagEnum.Flag).writeValue(1));
             Assert.AreEqual(new object[] { 1u, 0u, 99u, 3u, 0u }, controller.getN(new object[] { 1011, 13212, 8013, 12014, 2015 }));
             Assert.AreEqual(3, Published(ain).Value);
             // Digital tags take a boolean or floating value as well.
-            Assert.IsTrue(ProjectJobTests.AddTag(cn, "din16", TagEnum.Discrete).writeValue(true));
-            Assert.IsTrue(ProjectJobTests.AddTag(cn, "dout17", TagEnum.Discrete_Output).writeValue(2.0));
+            Assert.IsTrue(ProjectTests.AddTag(cn, "din16", TagEnum.Discrete).writeValue(true));
+            Assert.IsTrue(ProjectTests.AddTag(cn, "dout17", TagEnum.Discrete_Output).writeValue(2.0));
             Assert.AreEqual(new object[] { 1u, 1u }, controller.getN(new object[] { 1016, 13217 }));
         }
 
@@ -143,7 +143,7 @@ namespace SolvoLix.Tests
             TagRuleTests.Form.slikda.StartServer();
             OPCControllerNode cn = Controller("R", "127.0.0.1");
             cn.clear_shouldRun();
-            OPCTagNode tn = ProjectJobTests.AddTag(cn, "190", TagEnum.Analog);
+            OPCTagNode tn = ProjectTests.AddTag(cn, "190", TagEnum.Analog);
             tn.scaling = TagScalingEnum.Enabled;
             tn.scale = new java.lang.Double(2);
             tn.updateValue(5);

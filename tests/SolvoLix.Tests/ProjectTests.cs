@@ -8,9 +8,9 @@ using Util;
 
 namespace SolvoLix.Tests
 {
-    /// <summary>The tree, property, project-file and CSV jobs, through the classes MainForm's handlers call.</summary>
+    /// <summary>The tree, property, project-file and CSV work, through the classes MainForm's handlers call.</summary>
     [TestFixture]
-    public class ProjectJobTests
+    public class ProjectTests
     {
         OPCRootNode root;
         string dir;
